@@ -1,0 +1,15 @@
+using EczaneOtcFiyat.Domain.Entities;
+using System.Text.Json;
+
+namespace EczaneOtcFiyat.PriceCollectors;
+
+/// <summary>
+/// Identity of one product as read from a single shop's page.
+/// </summary>
+public sealed record DermokozmetikaProductIdentity(
+    string ProductName,
+    string Brand,
+    string Barcode,
+    string ProductCode,
+    string CanonicalUrl,
+    string Size);

@@ -9,7 +9,7 @@ using EczaneOtcFiyat.Shared.Catalog;
 
 namespace EczaneOtcFiyat.Catalog;
 
-public sealed class LocalCatalogIndex
+public sealed partial class LocalCatalogIndex
 {
     private readonly CatalogSearchCandidate[] _items;
 

@@ -1,4 +1,3 @@
-using EczaneOtcFiyat.Domain.Entities;
 using System.Text.Json;
 
 namespace EczaneOtcFiyat.PriceCollectors;

@@ -3,7 +3,7 @@ namespace EczaneOtcFiyat.Shared.Accounts;
 /// <summary>
 /// Form data for requesting a change to one account field, shown under the pharmacy's name.
 /// </summary>
-public sealed class AccountChangeFormDto
+public sealed partial class AccountChangeFormDto
 {
     /// <summary>GLN, TC Kimlik No veya e-posta adresi.</summary>
     public AccountChangeType ChangeType { get; init; }

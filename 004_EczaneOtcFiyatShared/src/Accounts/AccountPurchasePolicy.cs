@@ -1,6 +1,6 @@
 namespace EczaneOtcFiyat.Shared.Accounts;
 
-public static class AccountPurchasePolicy
+public static partial class AccountPurchasePolicy
 {
     /// <summary>
     /// Only trial (active or expired) and licensed accounts can buy; pending, rejected and

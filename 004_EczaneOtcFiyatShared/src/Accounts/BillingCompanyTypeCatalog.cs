@@ -1,6 +1,6 @@
 namespace EczaneOtcFiyat.Shared.Accounts;
 
-public static class BillingCompanyTypeCatalog
+public static partial class BillingCompanyTypeCatalog
 {
     public static IReadOnlyList<(BillingCompanyType Type, string Label)> All { get; } =
     [

@@ -1,6 +1,6 @@
 namespace EczaneOtcFiyat.Shared.Accounts;
 
-public sealed record SubscriptionPackageInfo(
+public sealed partial record SubscriptionPackageInfo(
     SubscriptionPackage Package,
     string Title,
     string DurationLabel,
@@ -8,7 +8,7 @@ public sealed record SubscriptionPackageInfo(
     string? PriceNote = null,
     bool IsTrial = false);
 
-public static class SubscriptionPackageCatalog
+public static partial class SubscriptionPackageCatalog
 {
     public static IReadOnlyList<SubscriptionPackageInfo> All { get; } =
     [

@@ -25,3 +25,7 @@ public sealed class BrandFilterToggleDto
 
     public bool Enabled { get; set; }
 }
+
+public sealed class BrandFilterItemDto
+{
+}

@@ -11,7 +11,7 @@ namespace EczaneOtcFiyat.Shared.Registration;
 /// <summary>
 /// Init-only properties fix each value when the object is created.
 /// </summary>
-public sealed class PharmacyAccountSummaryDto
+public sealed partial class PharmacyAccountSummaryDto
 {
     public Guid Id { get; init; }
 
@@ -84,7 +84,7 @@ public sealed class RegisterAccountRequest
     public bool KvkkConsent { get; set; }
 }
 
-public sealed class RegisterAccountResponse
+public sealed partial class RegisterAccountResponse
 {
     public bool Success { get; init; }
 

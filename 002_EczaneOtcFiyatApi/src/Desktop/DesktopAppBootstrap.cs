@@ -1,0 +1,35 @@
+/*
+ * The one place that knows the desktop program's wiring. GetAppDataDirectory names the per-user
+ * folder where the desktop state files live; AddEczaneOtcFiyatDesktop registers every service of
+ * this assembly on a service collection from the configuration; StartBackgroundServices starts the
+ * parts that run on their own once the root provider exists. The WPF window and the WebView share
+ * that one root provider, so the services they share are singletons.
+ */
+using Microsoft.Extensions.Configuration;
+
+namespace EczaneOtcFiyat.Api.Desktop;
+
+public static class DesktopAppBootstrap
+{
+    /// <summary>Kullanıcıya özel uygulama veri klasörü (yoksa oluşturulur).</summary>
+    public static string GetAppDataDirectory()
+    {
+        var path = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EczaneOtcFiyat");
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>Bu derlemenin bütün servislerini kaydeder.</summary>
+    public static IServiceCollection AddEczaneOtcFiyatDesktop(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton<AppThemeService>();
+
+        return services;
+    }
+
+    /// <summary>Kök sağlayıcı kurulduktan sonra arka plan parçalarını başlatır.</summary>
+    public static void StartBackgroundServices(IServiceProvider provider)
+    {
+    }
+}

@@ -1,0 +1,27 @@
+using EczaneOtcFiyat.Shared.Accounts;
+
+namespace EczaneOtcFiyat.Shared.Auth;
+
+/// <summary>
+/// The signed-in pharmacy's session as the central server returns it.
+/// </summary>
+public sealed class PharmacySessionDto
+{
+    public Guid AccountId { get; init; }
+
+    public string? AccessToken { get; init; }
+
+    public string? Email { get; init; }
+
+    public string? Phone { get; init; }
+
+    public string? PharmacyName { get; init; }
+
+    public AccountStatus Status { get; init; }
+
+    public DateTimeOffset? TrialEndsAt { get; init; }
+
+    public DateTimeOffset? LicenseExpiresAt { get; init; }
+
+    public bool CanUseApp { get; init; }
+}

@@ -5,6 +5,7 @@
  * parts that run on their own once the root provider exists. The WPF window and the WebView share
  * that one root provider, so the services they share are singletons.
  */
+using EczaneOtcFiyat.Api.Services.Auth;
 using Microsoft.Extensions.Configuration;
 
 namespace EczaneOtcFiyat.Api.Desktop;
@@ -23,6 +24,13 @@ public static class DesktopAppBootstrap
     /// <summary>Bu derlemenin bütün servislerini kaydeder.</summary>
     public static IServiceCollection AddEczaneOtcFiyatDesktop(this IServiceCollection services, IConfiguration configuration)
     {
+        services.AddHttpClient("LicenseServer", http =>
+        {
+            if (Uri.TryCreate(configuration["LicenseServer:BaseUrl"], UriKind.Absolute, out var baseUrl))
+                http.BaseAddress = baseUrl;
+        });
+        services.AddSingleton<ILicenseAuthService, LicenseAuthService>();
+        services.AddSingleton<UserAccessService>();
         services.AddSingleton<AppThemeService>();
 
         return services;
@@ -31,5 +39,6 @@ public static class DesktopAppBootstrap
     /// <summary>Kök sağlayıcı kurulduktan sonra arka plan parçalarını başlatır.</summary>
     public static void StartBackgroundServices(IServiceProvider provider)
     {
+        _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
     }
 }

@@ -24,4 +24,16 @@ public sealed class PharmacySessionDto
     public DateTimeOffset? LicenseExpiresAt { get; init; }
 
     public bool CanUseApp { get; init; }
+
+    /// <summary>Hesap sahibi (eczacı) mı; sahip her izne sahiptir.</summary>
+    public bool IsOwner { get; init; }
+
+    /// <summary>Alt kullanıcının adı (sahipte boş olabilir).</summary>
+    public string? UserDisplayName { get; init; }
+
+    /// <summary>Alt kullanıcının rol adı.</summary>
+    public string? RoleName { get; init; }
+
+    /// <summary>Alt kullanıcıya verilen izin anahtarları ("orders.view", "depot.credentials" ...).</summary>
+    public IReadOnlyList<string> Permissions { get; init; } = [];
 }

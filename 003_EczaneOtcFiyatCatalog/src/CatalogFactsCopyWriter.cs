@@ -8,7 +8,8 @@ public static partial class CatalogFactsCopyWriter
     /// <summary>
     /// Lookup table scanned top to bottom; several needles share a label, and only the first hit
     /// per label is kept. Short needles such as "b12" or "q10" match anywhere in the normalized
-    /// name, including inside longer words.
+    /// name, including inside longer words, but never right before a digit, so "vitamin b1" does
+    /// not claim "vitamin b12" (nor "vitamin d" "vitamin d3").
     /// </summary>
     private static readonly (string Needle, string Label)[] Actives =
     [
@@ -113,9 +114,8 @@ public static partial class CatalogFactsCopyWriter
 
         var descriptionText = CatalogFactQuality.ReadableOrNull(hints?.Description)
             ?? BuildDescription(safeBrand, name, form, actives);
-        // Company and manufacturer are taken crosswise from the hints: the hint's company name
-        // feeds the manufacturer slot (defaulting to the brand) and the hint's manufacturer name
-        // feeds the company slot (no default).
+        // Each hint keeps its own slot: the hint's company name (defaulting to the brand) fills
+        // CompanyName and the hint's manufacturer name (no default) fills ManufacturerName.
         var manufacturer = CatalogFactQuality.ReadableOrNull(hints?.CompanyName) ?? safeBrand;
         var company = CatalogFactQuality.ReadableOrNull(hints?.ManufacturerName);
         var usageText = CatalogFactQuality.ReadableOrNull(hints?.UsageText) ?? BuildUsage(form);
@@ -192,7 +192,7 @@ public static partial class CatalogFactsCopyWriter
         foreach (var (needle, label) in Actives)
         {
             var normalizedNeedle = TurkishCatalogNormalizer.Normalize(needle);
-            if (!hay.Contains(normalizedNeedle, StringComparison.Ordinal))
+            if (!Regex.IsMatch(hay, Regex.Escape(normalizedNeedle) + @"(?!\d)"))
                 continue;
             // Deduplicates by label, so "vitamin d3" and "vit d3" in one name yield a single "D3
             // vitamini".

@@ -27,7 +27,8 @@ public static partial class CatalogIngredientExtractor
         if (string.IsNullOrWhiteSpace(section))
             return [];
 
-        var text = WebUtility.HtmlDecode(TagStripRegex().Replace(section, " ")) ?? string.Empty;
+        // Line breaks (<br> or newlines) are kept so that they still separate ingredients below.
+        var text = WebUtility.HtmlDecode(TagStripRegex().Replace(BreakRegex().Replace(section, "\n"), " ")) ?? string.Empty;
         text = WhitespaceRegex().Replace(text, " ").Trim();
         if (text.Length == 0)
             return [];
@@ -99,8 +100,11 @@ public static partial class CatalogIngredientExtractor
     [GeneratedRegex(@"<(?:script|style)[\s\S]*?</(?:script|style)>|<[^>]+>", RegexOptions.IgnoreCase)]
     private static partial Regex TagStripRegex();
 
-    [GeneratedRegex(@"\s+")]
+    [GeneratedRegex(@"[^\S\n]+")]
     private static partial Regex WhitespaceRegex();
+
+    [GeneratedRegex(@"<br\s*/?>", RegexOptions.IgnoreCase)]
+    private static partial Regex BreakRegex();
 
     [GeneratedRegex(@"(?<n>\d+(?:[.,]\d+)?)\s*(?<u>mg|mcg|µg|g|ml|iu|ie)\b", RegexOptions.IgnoreCase)]
     private static partial Regex AmountRegex();

@@ -19,7 +19,8 @@ public static class CatalogPackshot
             value = "https:" + value;
 
         Uri? absolute = null;
-        if (Uri.TryCreate(value, UriKind.Absolute, out var direct))
+        // A root-relative path is never taken as absolute (Linux would read "/img/p.jpg" as a file).
+        if (!value.StartsWith('/') && Uri.TryCreate(value, UriKind.Absolute, out var direct))
             absolute = direct;
         else if (!string.IsNullOrWhiteSpace(pageUrl) && Uri.TryCreate(pageUrl, UriKind.Absolute, out var baseUri) &&
                  Uri.TryCreate(baseUri, value, out var combined))
@@ -34,7 +35,7 @@ public static class CatalogPackshot
 
         var builder = new UriBuilder(absolute) { Fragment = string.Empty };
         if (builder.Scheme == Uri.UriSchemeHttp)
-            builder.Scheme = Uri.UriSchemeHttps;
+            (builder.Scheme, builder.Port) = (Uri.UriSchemeHttps, -1);
         return builder.Uri.AbsoluteUri;
     }
 

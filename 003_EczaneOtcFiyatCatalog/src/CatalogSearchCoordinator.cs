@@ -7,15 +7,15 @@ public static class CatalogSearchCoordinator
     public static bool ShouldQueryDepots(SearchIntent intent) => intent.Kind == SearchInputKind.Barcode;
     /// <summary>
     /// Text that looks like a barcode is sent to neither depots nor catalog, since its kind is
-    /// Text.
+    /// Text (Name) rather than Barcode (Gs1Barcode).
     /// </summary>
     public static bool ShouldQueryCatalog(SearchIntent intent) =>
         intent.Kind == SearchInputKind.Text && !SearchIntent.LooksLikeBarcodeInput(intent.Raw);
     /// <summary>
-    /// A null status also allows a scan; only Verified or CandidateMatched blocks one.
+    /// A null status also allows a scan; only a Conflict or Rejected barcode blocks one.
     /// </summary>
     public static bool CanStartLiveScan(CatalogVerificationStatus? status) =>
-        status is not (CatalogVerificationStatus.Verified or CatalogVerificationStatus.CandidateMatched);
+        status is not (CatalogVerificationStatus.Conflict or CatalogVerificationStatus.Rejected);
     /// <summary>
     /// Images show only when the license status is exactly Permitted.
     /// </summary>

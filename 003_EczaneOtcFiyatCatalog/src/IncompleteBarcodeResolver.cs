@@ -23,12 +23,12 @@ public static partial class IncompleteBarcodeResolver
     /// that should win over any catalog row.</summary>
     public static bool IsCompleteBarcode(string raw)
     {
-        // The parsed value must pass its check digit and have an original length of 8, 12, 13 or
-        // 14, so an 11-digit string never counts as complete.
+        // The parsed value must pass its check digit and have an original length of 8, 13 or 14,
+        // so a bare 12-digit UPC-A scan goes to the catalogue to find its full code.
         var gtin = Gtin.TryParse(Digits(raw));
         return gtin is not null
             && gtin.CheckDigitValid
-            && gtin.Original.Length is 8 or 12 or 13 or 14;
+            && gtin.Original.Length is 8 or 13 or 14;
     }
 
     public static bool LooksIncomplete(string raw)

@@ -27,7 +27,7 @@ public sealed class RobotsTxtRules
     public static RobotsTxtRules Parse(string content, string userAgent)
     {
         var rules = new RobotsTxtRules();
-        var applies = false; var wildcard = false;
+        var applies = false; var grouped = false;
         // Only the part before the first slash of the user agent is compared, e.g. "Bot/1.0"
         // matches on "Bot".
         var shortName = userAgent.Split('/', 2)[0];
@@ -36,14 +36,13 @@ public sealed class RobotsTxtRules
             var line = raw.Trim();
             if (line.StartsWith('#') || !line.Contains(':')) continue;
             var idx = line.IndexOf(':'); var key = line[..idx].Trim(); var value = line[(idx + 1)..].Trim();
+            // Consecutive User-agent lines form one group, which applies when any of them matches.
             if (key.Equals("User-agent", StringComparison.OrdinalIgnoreCase))
-            { applies = value == "*" || value.Contains(shortName, StringComparison.OrdinalIgnoreCase); if (value == "*") wildcard = true; continue; }
-            // Once a "*" group has been seen, rules from every later group are also collected,
-            // including groups for other agents.
-            if (!applies && !wildcard) continue;
-            // A blank Disallow is stored as "/", which blocks every path unless an equally long or
-            // longer Allow matches.
-            if (key.Equals("Disallow", StringComparison.OrdinalIgnoreCase)) rules._disallows.Add(value.Length == 0 ? "/" : value);
+            { applies = (grouped && applies) || value == "*" || value.Contains(shortName, StringComparison.OrdinalIgnoreCase); grouped = true; continue; }
+            grouped = false;
+            if (!applies) continue;
+            // A blank Disallow allows everything, so it adds no rule.
+            if (key.Equals("Disallow", StringComparison.OrdinalIgnoreCase)) { if (value.Length > 0) rules._disallows.Add(value); }
             else if (key.Equals("Allow", StringComparison.OrdinalIgnoreCase)) rules._allows.Add(value);
         }
         return rules;

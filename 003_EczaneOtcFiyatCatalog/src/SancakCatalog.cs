@@ -397,12 +397,14 @@ public static class SancakManufacturerCatalog
         var fields = new List<string>();
         var current = new StringBuilder();
         var inQuotes = false;
-        foreach (var ch in line)
+        for (var i = 0; i < line.Length; i++)
         {
-            // A quote only toggles quoted mode and is never copied, so a doubled quote inside a
-            // field disappears rather than becoming one quote.
+            var ch = line[i];
+            // A quote toggles quoted mode and is not copied; a doubled quote inside a quoted field
+            // (as WriteCsv writes it) stands for one quote.
             if (ch == '"')
             {
+                if (inQuotes && i + 1 < line.Length && line[i + 1] == '"') { current.Append(ch); i++; continue; }
                 inQuotes = !inQuotes;
                 continue;
             }

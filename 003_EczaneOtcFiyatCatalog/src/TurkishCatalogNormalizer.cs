@@ -242,6 +242,15 @@ public static class TurkishCatalogNormalizer
                 var nextToken = i + 1 < tokens.Count ? tokens[i + 1] : string.Empty;
                 var afterNext = i + 2 < tokens.Count ? tokens[i + 2] : string.Empty;
 
+                // Normalize splits a decimal such as "1.5 lt" into "1" and "5"; before a measure unit
+                // the two make one quantity, written with a comma ("1,5 lt").
+                if (int.TryParse(nextToken, out _) && TryUnitAfterNumber(afterNext, out var du, out var dm) && dm)
+                {
+                    AssignPackage(count, du, dm, token + "," + nextToken, ref unitCount, ref form, ref netQuantity, ref netUnit);
+                    i += 2;
+                    continue;
+                }
+
                 // Normalize splits "soft-jel" into two tokens, so both words are consumed here.
                 if (nextToken == "soft" && (afterNext == "jel" || afterNext == "gel"))
                 {

@@ -7,7 +7,7 @@ public sealed record PackageHint(
     string? DosageForm,
     string? NetQuantity,
     string? NetUnit,
-    string Display,
+    string? Display,
     string? Concentration = null);
 
 public sealed record UnitPriceBasis(

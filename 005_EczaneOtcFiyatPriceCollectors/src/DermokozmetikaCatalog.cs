@@ -199,6 +199,7 @@ public static partial class DermokozmetikaCatalog
         if (builder.Scheme == Uri.UriSchemeHttp)
         {
             builder.Scheme = Uri.UriSchemeHttps;
+            builder.Port = -1;
         }
 
         // Only the bare ".com.tr" host is rewritten to the www form; ".com" hosts keep their own

@@ -7,8 +7,8 @@ namespace EczaneOtcFiyat.PriceCollectors;
 /// </summary>
 public sealed record DermokozmetikaProductIdentity(
     string ProductName,
-    string Brand,
-    string Barcode,
-    string ProductCode,
+    string? Brand,
+    string? Barcode,
+    string? ProductCode,
     string CanonicalUrl,
-    string Size);
+    string? Size);

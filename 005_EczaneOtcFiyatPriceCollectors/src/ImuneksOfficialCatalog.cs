@@ -40,11 +40,11 @@ public static partial class ImuneksOfficialCatalog
     private static partial Regex TesfBlockRegex();
 
     /// <summary>
-    /// A size prefix such as "250 ml" is optional; the price accepts thousands groups ("1.250,00")
-    /// or a plain amount with optional two decimals ("89,90").
+    /// A size prefix such as "250 ml" is optional; the price accepts thousands groups with or
+    /// without decimals ("1.250,00", "1.250") or a plain amount with optional two decimals ("89,90").
     /// </summary>
     [GeneratedRegex(
-        @"(?:(?<size>\d+(?:[.,]\d+)?\s*ml)\s+)?(?<price>\d{1,3}(?:[.,]\d{3})*(?:[.,]\d{2})|\d+(?:[.,]\d{2})?)\s*TL",
+        @"(?:(?<size>\d+(?:[.,]\d+)?\s*ml)\s+)?(?<price>\d{1,3}(?:[.,]\d{3})*(?:[.,]\d{2})?|\d+(?:[.,]\d{2})?)\s*TL",
         RegexOptions.IgnoreCase)]
     private static partial Regex TesfPriceRegex();
 
@@ -238,6 +238,7 @@ public static partial class ImuneksOfficialCatalog
 
     private static string ReadProductName(string? html)
     {
+        html ??= string.Empty;
         var h1 = H1Regex().Match(html);
         if (h1.Success)
         {

@@ -102,9 +102,9 @@ internal static partial class CollectorParserHelpers
     public static bool TryParsePrice(string raw, out decimal amount)
     {
         var normalized = raw.Replace("TL", string.Empty, StringComparison.OrdinalIgnoreCase).Replace("₺", string.Empty).Trim();
-        // A comma marks the Turkish format: "1.234,56" becomes "1234.56". Without a comma, "12.50"
-        // is read as 12.50.
-        if (normalized.Contains(','))
+        // A comma, or dots before groups of three digits, mark the Turkish format: "1.234,56" becomes
+        // "1234.56" and "1.250" 1250. Otherwise "12.50" is read as 12.50.
+        if (normalized.Contains(',') || Regex.IsMatch(normalized, @"^\d{1,3}(?:\.\d{3})+$"))
         {
             normalized = normalized.Replace(".", string.Empty).Replace(',', '.');
         }

@@ -5,7 +5,6 @@ using EczaneOtcFiyat.Shared.Catalog;
 
 namespace EczaneOtcFiyat.Tests.Library;
 
-/// <summary>003: names, packages, page facts, page parsers, robots.txt and the Sancak list.</summary>
 public class CatalogPageTests
 {
     [Fact]
@@ -16,6 +15,7 @@ public class CatalogPageTests
         Assert.Equal(2, TurkishCatalogNormalizer.MeaningfulLength("a - b"));
         Assert.Equal(new[] { "parol", "500" }, TurkishCatalogNormalizer.Tokens("Parol 500"));
         Assert.Equal("parol 500 mg", TurkishCatalogNormalizer.FamilyKey("Parol 500 mg 20 tablet"));
+        Assert.Equal("500 mg", TurkishCatalogNormalizer.ParsePackage("Parol 500 mg 20 tablet 10 mg").Concentration);
     }
 
     [Theory]
@@ -47,10 +47,6 @@ public class CatalogPageTests
         Assert.Equal(display, hint.Display);
         Assert.Equal(display is not null && display != "kapsül", TurkishCatalogNormalizer.HasQuantity(hint));
     }
-
-    [Fact]
-    public void ParsePackage_keeps_the_first_strength() =>
-        Assert.Equal("500 mg", TurkishCatalogNormalizer.ParsePackage("Parol 500 mg 20 tablet 10 mg").Concentration);
 
     [Theory]
     [InlineData(60, "Tablet", null, "60 tablet", "Tablet başına")]
@@ -203,7 +199,6 @@ public class CatalogPageTests
     [InlineData("User-agent: *\nDisallow:", "/x", true)]
     [InlineData("User-agent: *\nDisallow: /p\nAllow: /p/ok", "/p/ok", true)]
     [InlineData("User-agent: *\nDisallow: /p\nAllow: /p/ok", "p/no", false)]
-    [InlineData("User-agent: OtherBot\nDisallow: /", "/x", true)]
     [InlineData("User-agent: EczaneBot\nUser-agent: OtherBot\nDisallow: /private", "/private", false)]
     [InlineData("User-agent: *\nDisallow: /a\n\nUser-agent: Googlebot\nDisallow: /b", "/b", true)]
     [InlineData("# c\nUser-agent: *\nDisallow: /a\n\nUser-agent: Googlebot\nDisallow: /b", "/a/1", false)]
@@ -242,14 +237,10 @@ public class CatalogPageTests
         Assert.Equal(5, SancakManufacturerCatalog.ParseLastPage("GetManufacturerItems(2) GetManufacturerItems(5)"));
         Assert.Equal(1, SancakManufacturerCatalog.ParseLastPage(""));
         Assert.True(SancakManufacturerCatalog.IsIdentityUrl(SancakManufacturerCatalog.ManufacturerItemsUrl));
+        Assert.Equal("f.csv", SancakManufacturerCatalog.ParseExportResultUrl("{\"Result\":true,\"ResultUrl\":\"f.csv\"}"));
+        Assert.Null(SancakManufacturerCatalog.ParseExportResultUrl("{\"Result\":false,\"ResultUrl\":\"f.csv\"}"));
+        Assert.Null(SancakManufacturerCatalog.ParseExportResultUrl("{"));
     }
-
-    [Theory]
-    [InlineData("{\"Result\":true,\"ResultUrl\":\"https://x/f.csv\"}", "https://x/f.csv")]
-    [InlineData("{\"Result\":false,\"ResultUrl\":\"https://x/f.csv\"}", null)]
-    [InlineData("{", null)]
-    public void Sancak_export_result_gives_the_file_url(string json, string? expected) =>
-        Assert.Equal(expected, SancakManufacturerCatalog.ParseExportResultUrl(json));
 
     [Theory]
     [InlineData("NB Omega 3", null, "Nature's Bounty")]

@@ -3,9 +3,11 @@ using EczaneOtcFiyat.PriceCollectors;
 
 namespace EczaneOtcFiyat.Tests.Library;
 
-/// <summary>005: the Imuneks and Dermokozmetika page readers.</summary>
 public class PriceCollectorTests
 {
+    private const string Card = "<div class=\"productWrapper__products__bg\"><h2><a href=\"";
+    private const string I = "https://imuneksfarma.com/urun/", D = "https://www.dermokozmetika.com.tr/";
+
     private const string ImuneksPage = "<title>Imuneks D3 - Imuneks Farma</title><h1> Imuneks <b>D3</b> Sprey </h1>" +
         "<p><b>Barkod</b>: 20 ml: 8680176000012, 50 ml: 8680176000029</p>" +
         "<h3>Tavsiye Edilen Satış Fiyatı</h3><div class=\"product__content-dic\">20 ml 1.250 TL<br>50 ml 2.100,50 TL</div>";
@@ -17,20 +19,20 @@ public class PriceCollectorTests
     {
         var product = ImuneksOfficialCatalog.ParseProduct(ImuneksPage, "http://www.imuneksfarma.com/urun/d3?x=1", barcode)!;
         Assert.Equal(((decimal)price, size, $"Imuneks D3 Sprey {size}"), (product.Prices.Single().Amount, product.Size, product.ProductName));
-        Assert.Equal(("https://imuneksfarma.com/urun/d3/", barcode), (product.SourceUrl, product.Barcode));
+        Assert.Equal((I + "d3/", barcode), (product.SourceUrl, product.Barcode));
     }
 
     [Theory]
     [InlineData("<h1>Imuneks D3</h1>Barkod: 8680176000012<div>89,90 TL</div>", 89.90)]
     [InlineData("<h1>Imuneks D3</h1>Barkod: 8680176000012<div>1.250 TL</div>", 1250)]
     public void ParseProduct_reads_a_sole_price_anywhere_on_the_page(string html, double price) =>
-        Assert.Equal((decimal)price, ImuneksOfficialCatalog.ParseProduct(html, "https://imuneksfarma.com/urun/d3/", "8680176000012")!.Prices[0].Amount);
+        Assert.Equal((decimal)price, ImuneksOfficialCatalog.ParseProduct(html, I + "d3/", "8680176000012")!.Prices[0].Amount);
 
     [Theory]
     [InlineData("8680176000099")]
     [InlineData("123")]
     public void ParseProduct_gives_nothing_for_a_barcode_not_on_the_page(string barcode) =>
-        Assert.Null(ImuneksOfficialCatalog.ParseProduct(ImuneksPage, "https://imuneksfarma.com/urun/d3/", barcode));
+        Assert.Null(ImuneksOfficialCatalog.ParseProduct(ImuneksPage, I + "d3/", barcode));
 
     [Fact]
     public void ReadCatalogProducts_gives_a_row_per_barcode()
@@ -45,18 +47,18 @@ public class PriceCollectorTests
     public void Search_hits_resolve_to_public_product_urls()
     {
         var hits = ImuneksOfficialCatalog.ParseSearchHits(
-            "<div class=\"productWrapper__products__bg\"><h2><a href=\"/urun/d3/\">Imuneks D3</a></h2><span>20 ml</span></div>" +
-            "<div class=\"productWrapper__products__bg\"><h2><a href=\"https://IMUNEKSFARMA.com/urun/d3\">Tekrar</a></h2></div>" +
-            "<div class=\"productWrapper__products__bg\"><h2><a href=\"https://imuneksfarma.com/urun/c/\">Imuneks C</a></h2></div>",
+            Card + "/urun/d3/\">Imuneks D3</a></h2><span>20 ml</span></div>" +
+            Card + "https://IMUNEKSFARMA.com/urun/d3\">Tekrar</a></h2></div>" +
+            Card + "https://imuneksfarma.com/urun/c/\">Imuneks C</a></h2></div>",
             "https://imuneksfarma.com/?s=868");
-        Assert.Equal(new[] { new ImuneksSearchHit("Imuneks D3", "https://imuneksfarma.com/urun/d3/", "20 ml"),
-            new ImuneksSearchHit("Imuneks C", "https://imuneksfarma.com/urun/c/", null) }, hits);
+        Assert.Equal(new[] { new ImuneksSearchHit("Imuneks D3", I + "d3/", "20 ml"),
+            new ImuneksSearchHit("Imuneks C", I + "c/", null) }, hits);
     }
 
     [Theory]
-    [InlineData("https://www.imuneksfarma.com/urun/d3?a=1#x", "https://imuneksfarma.com/urun/d3/")]
-    [InlineData("/urun/d3", "https://imuneksfarma.com/urun/d3/")]
-    [InlineData("https://imuneksfarma.com/urun/d3/x/", null)]
+    [InlineData("https://www.imuneksfarma.com/urun/d3?a=1#x", I + "d3/")]
+    [InlineData("/urun/d3", I + "d3/")]
+    [InlineData(I + "d3/x/", null)]
     [InlineData("https://example.com/urun/d3/", null)]
     public void ToPublicProductUrl_keeps_only_product_pages(string raw, string? expected)
     {
@@ -81,9 +83,9 @@ public class PriceCollectorTests
     public void ParseIdentity_reads_the_shop_product()
     {
         Assert.Equal(new DermokozmetikaProductIdentity("Avene Cicalfate Krem 40 ml", "Avene", "3282770100000", "AV-123",
-                "https://www.dermokozmetika.com.tr/avene-krem", "40 ml"),
+                D + "avene-krem", "40 ml"),
             DermokozmetikaCatalog.ParseIdentity(DermoPage, "http://dermokozmetika.com.tr/avene-krem?x=1#y"));
-        var bare = DermokozmetikaCatalog.ParseIdentity("<h1>12 Krem</h1>", "https://www.dermokozmetika.com.tr/k-1")!;
+        var bare = DermokozmetikaCatalog.ParseIdentity("<h1>12 Krem</h1>", D + "k-1")!;
         Assert.Equal((null, null, null, null), (bare.Brand, bare.Barcode, bare.ProductCode, bare.Size));
         Assert.Null(DermokozmetikaCatalog.ParseIdentity("<p></p>", "u"));
     }
@@ -91,14 +93,14 @@ public class PriceCollectorTests
     [Fact]
     public void Dermokozmetika_secondary_parser_takes_the_identity() =>
         Assert.Equal(new SecondaryProduct("DERMOKOZMETIKA", "Avene Cicalfate Krem 40 ml", "Avene", "3282770100000",
-                "https://www.dermokozmetika.com.tr/avene-krem", "40 ml", "AV-123", null),
+                D + "avene-krem", "40 ml", "AV-123", null),
             DermokozmetikaSecondaryParser.Parse(DermoPage, "https://dermokozmetika.com.tr/avene-krem"));
 
     [Theory]
     [InlineData("https://dermokozmetika.com.tr/avene-krem", true)]
-    [InlineData("https://www.dermokozmetika.com.tr/kampanya-yaz", false)]
-    [InlineData("https://www.dermokozmetika.com.tr/a/b-c", false)]
-    [InlineData("https://www.dermokozmetika.com.tr/markalar", false)]
+    [InlineData(D + "kampanya-yaz", false)]
+    [InlineData(D + "a/b-c", false)]
+    [InlineData(D + "markalar", false)]
     [InlineData("https://example.com/avene-krem", false)]
     public void CanParseUrl_accepts_single_slug_product_pages(string url, bool expected) =>
         Assert.Equal(expected, DermokozmetikaCatalog.CanParseUrl(url));
@@ -106,9 +108,9 @@ public class PriceCollectorTests
     [Fact]
     public void Listing_search_and_barcode_rules()
     {
-        Assert.Equal(new[] { "https://www.dermokozmetika.com.tr/avene-krem" }, DermokozmetikaCatalog.DiscoverProductUrls(
+        Assert.Equal(new[] { D + "avene-krem" }, DermokozmetikaCatalog.DiscoverProductUrls(
             "<a id=\"product-title-1\" href=\"/avene-krem\">A</a><a href=\"/kampanya-yaz\" id=\"product-title-2\">K</a>" +
-            "<a href=\"/AVENE-KREM\" id=\"product-title-3\">A</a>", "https://www.dermokozmetika.com.tr/arama?q=1"));
+            "<a href=\"/AVENE-KREM\" id=\"product-title-3\">A</a>", D + "arama?q=1"));
         Assert.Equal(DermokozmetikaCatalog.SearchUrlPrefix + "8691234", DermokozmetikaCatalog.BuildSearchUrl("869 123-4"));
         Assert.True(DermokozmetikaCatalog.IsDermokozmetikaHost(".Dermokozmetika.com"));
         Assert.True(DermokozmetikaCatalog.BarcodesMatch("03282770100000", "3282770100000"));

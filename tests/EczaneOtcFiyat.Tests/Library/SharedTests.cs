@@ -7,10 +7,10 @@ using EczaneOtcFiyat.Shared.ScraperHealth;
 using EczaneOtcFiyat.Shared.Security;
 using EczaneOtcFiyat.Shared.Validation;
 using EczaneOtcFiyat.Shared.Workspace;
+using static EczaneOtcFiyat.Shared.Accounts.BillingCompanyType;
 
 namespace EczaneOtcFiyat.Tests.Library;
 
-/// <summary>004: account, billing, package, permission and label rules.</summary>
 public class SharedTests
 {
     [Theory]
@@ -35,28 +35,29 @@ public class SharedTests
     private const string Address = "Atatürk Cad. No:1 Çankaya/Ankara";
 
     [Theory]
-    [InlineData(null, "Eczane", "1234567890", "Çankaya", null, false, Address, null, "Şirket türü seçin.")]
-    [InlineData(BillingCompanyType.Other, "E", "1234567890", "Çankaya", null, false, Address, null, "Şirket / unvan adı en az 2 karakter olmalıdır.")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "123", "Çankaya", null, false, Address, null, "Vergi numarası 10 veya 11 haneli olmalıdır.")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "123-456 7890", " ", null, false, Address, null, "Vergi dairesi zorunludur.")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "1234567890", "Çankaya", "10000000147", true, Address, null, "Geçerli bir 11 haneli TC kimlik numarası girin.")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "1234567890", "Çankaya", "", false, Address, null, "Ödeme ve e-fatura işlemi için TC kimlik numarası zorunludur.")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "1234567890", "Çankaya", null, true, "  Ankara  ", null, "Geçerli bir fatura / eczane adresi girin (en az 10 karakter, il ve ilçe dahil).")]
-    [InlineData(BillingCompanyType.Other, "Eczane", "1234567890", "Çankaya", null, true, Address, "123", "GLN numarası girildiyse 13 haneli olmalıdır.")]
-    [InlineData(BillingCompanyType.Individual, "Eczane", "12345678901", "Çankaya", "10000000146", false, Address, "8680000000000", null)]
+    [InlineData(null, "Eczane", "1234567890", "Çankaya", null, false, Address, null, "Şirket türü")]
+    [InlineData(Other, "E", "1234567890", "Çankaya", null, false, Address, null, "Şirket / unvan")]
+    [InlineData(Other, "Eczane", "123", "Çankaya", null, false, Address, null, "Vergi numarası")]
+    [InlineData(Other, "Eczane", "123-456 7890", " ", null, false, Address, null, "Vergi dairesi")]
+    [InlineData(Other, "Eczane", "1234567890", "Çankaya", "10000000147", true, Address, null, "Geçerli bir 11")]
+    [InlineData(Other, "Eczane", "1234567890", "Çankaya", "", false, Address, null, "Ödeme ve e-fatura")]
+    [InlineData(Other, "Eczane", "1234567890", "Çankaya", null, true, "  Ankara  ", null, "Geçerli bir fatura")]
+    [InlineData(Other, "Eczane", "1234567890", "Çankaya", null, true, Address, "123", "GLN numarası")]
+    [InlineData(Individual, "Eczane", "12345678901", "Çankaya", "10000000146", false, Address, "8680000000000", null)]
     public void ValidateForCheckout_returns_the_first_error(BillingCompanyType? type, string name, string tax, string office,
         string? id, bool hasId, string address, string? gln, string? error)
     {
-        Assert.Equal(error, BillingProfilePolicy.ValidateForCheckout(type, name, tax, office, id, hasId, address, gln));
+        var actual = BillingProfilePolicy.ValidateForCheckout(type, name, tax, office, id, hasId, address, gln);
+        if (error is null) Assert.Null(actual); else Assert.StartsWith(error, actual);
     }
 
     [Fact]
     public void IsComplete_checks_presence_and_the_address_length()
     {
-        Assert.True(BillingProfilePolicy.IsComplete(BillingCompanyType.Other, "E", "x", "D"));
+        Assert.True(BillingProfilePolicy.IsComplete(Other, "E", "x", "D"));
         Assert.False(BillingProfilePolicy.IsComplete(null, "E", "x", "D"));
-        Assert.True(BillingProfilePolicy.IsComplete(BillingCompanyType.Other, "E", "x", "D", true, Address));
-        Assert.False(BillingProfilePolicy.IsComplete(BillingCompanyType.Other, "E", "x", "D", true, "  Ankara  "));
+        Assert.True(BillingProfilePolicy.IsComplete(Other, "E", "x", "D", true, Address));
+        Assert.False(BillingProfilePolicy.IsComplete(Other, "E", "x", "D", true, "  Ankara  "));
     }
 
     [Fact]

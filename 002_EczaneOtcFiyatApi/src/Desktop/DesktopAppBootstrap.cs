@@ -5,7 +5,13 @@
  * parts that run on their own once the root provider exists. The WPF window and the WebView share
  * that one root provider, so the services they share are singletons.
  */
+using EczaneOtcFiyat.Api.Configuration;
+using EczaneOtcFiyat.Api.Services.Common;
+using EczaneOtcFiyat.Api.Services.Orchestration;
+using EczaneOtcFiyat.Api.Services.Pazaryeri;
+using EczaneOtcFiyat.Shared.ScraperHealth;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
 
 namespace EczaneOtcFiyat.Api.Desktop;
 
@@ -24,6 +30,28 @@ public static class DesktopAppBootstrap
     public static IServiceCollection AddEczaneOtcFiyatDesktop(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton<AppThemeService>();
+        services.Configure<DepoAyarlari>(configuration.GetSection("DepoAyarlari"));
+        services.AddSingleton<ScraperRuntimeConfigStore>();
+        services.AddSingleton<KaynakSaglikServisi>();
+        services.AddSingleton<Ecza1CookieContainerHolder>();
+        // Ecza1: the site address from settings (the catalogue's default when unset) and the
+        // shared cookie container, since login success is read from that container.
+        services.AddHttpClient(nameof(Ecza1DepoService), (sp, client) =>
+            {
+                var url = sp.GetRequiredService<IOptionsMonitor<DepoAyarlari>>().CurrentValue.Ecza1.BaseUrl;
+                if (string.IsNullOrWhiteSpace(url)) url = ScraperSourceCatalog.Find("Ecza1")!.DefaultSiteUrl;
+                client.BaseAddress = new Uri(url.TrimEnd('/') + "/");
+            })
+            .ConfigurePrimaryHttpMessageHandler(sp => new SocketsHttpHandler
+            {
+                CookieContainer = sp.GetRequiredService<Ecza1CookieContainerHolder>().Container,
+                AllowAutoRedirect = false,
+                AutomaticDecompression = System.Net.DecompressionMethods.All,
+            });
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<Ecza1DepoService>(sp,
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(Ecza1DepoService))));
+        services.AddSingleton<IDepoFiyatService>(sp => sp.GetRequiredService<Ecza1DepoService>());
+        services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
 
         return services;
     }

@@ -7,13 +7,22 @@
  * Paths (relative to the base address) and shapes, as the desktop's clients use them:
  *   POST api/auth/login              → 401 (sign-in always refused)
  *   GET  api/auth/session            → 401 (session refresh always refused)
+ *   GET  api/account/profile         → AccountProfileDto{Email, Phone}
+ *   POST api/account/email-change    → AccountChangeResponse{Success, Message} | 409 {Error} while a link is pending
+ *   POST api/account/phone-change    → the same, for the phone
+ *   POST api/account/changes/{area}  → 204; the hub sends "Changed"(area) to the account's connections
+ *   GET  api/account/desktop-workers → List<OnlineDesktopInfoDto> registered on the hub
+ *   hub  hubs/account (SignalR)      → client calls "RegisterDesktopWorker"(OnlineDesktopInfoDto);
+ *                                      server calls "Changed"(string area)
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddAccount();
 var app = builder.Build();
 
 app.MapAuth();
+app.MapAccount();
 
 app.Run();
 

@@ -32,6 +32,8 @@ public static class DesktopAppBootstrap
         services.AddSingleton<ILicenseAuthService, LicenseAuthService>();
         services.AddSingleton<UserAccessService>();
         services.AddSingleton<AppThemeService>();
+        services.AddSingleton<IAccountService, AccountService>();
+        services.AddSingleton<AccountHubClient>();
 
         return services;
     }
@@ -39,6 +41,7 @@ public static class DesktopAppBootstrap
     /// <summary>Kök sağlayıcı kurulduktan sonra arka plan parçalarını başlatır.</summary>
     public static void StartBackgroundServices(IServiceProvider provider)
     {
+        provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
     }
 }

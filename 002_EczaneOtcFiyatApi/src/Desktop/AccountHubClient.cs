@@ -15,7 +15,7 @@ namespace EczaneOtcFiyat.Api.Desktop;
 
 public sealed class AccountHubClient : IDisposable, IAsyncDisposable
 {
-    public const string HubPath = "hubs/account";
+    private const string HubPath = "hubs/account";
 
     private readonly ILicenseAuthService _auth;
     private readonly IHttpClientFactory _httpFactory;

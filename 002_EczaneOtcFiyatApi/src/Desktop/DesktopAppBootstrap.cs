@@ -60,6 +60,8 @@ public static class DesktopAppBootstrap
             sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(Ecza1DepoService))));
         services.AddSingleton<IDepoFiyatService>(sp => sp.GetRequiredService<Ecza1DepoService>());
         services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
+        services.AddSingleton<IAccountService, AccountService>();
+        services.AddSingleton<AccountHubClient>();
 
         return services;
     }
@@ -67,6 +69,7 @@ public static class DesktopAppBootstrap
     /// <summary>Kök sağlayıcı kurulduktan sonra arka plan parçalarını başlatır.</summary>
     public static void StartBackgroundServices(IServiceProvider provider)
     {
+        provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
     }
 }

@@ -7,6 +7,8 @@
  * Paths (relative to the base address) and shapes, as the desktop's clients use them:
  *   POST api/auth/login              → 401 (sign-in always refused)
  *   GET  api/auth/session            → 401 (session refresh always refused)
+ *   GET  api/workspace/orders        → WorkspaceOrderListDto {CursorUtc, Items[WorkspaceOrderLineDto]}
+ *   POST api/workspace/orders        ← WorkspaceOrderListDto; adds its Items to the account → {Count}
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
@@ -14,6 +16,7 @@ var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 
 app.MapAuth();
+app.MapOrders();
 
 app.Run();
 

@@ -60,6 +60,7 @@ public static class DesktopAppBootstrap
             sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(Ecza1DepoService))));
         services.AddSingleton<IDepoFiyatService>(sp => sp.GetRequiredService<Ecza1DepoService>());
         services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
+        services.AddSingleton<SiparisSyncService>();
 
         return services;
     }
@@ -68,5 +69,6 @@ public static class DesktopAppBootstrap
     public static void StartBackgroundServices(IServiceProvider provider)
     {
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
+        provider.GetRequiredService<SiparisSyncService>().Start();
     }
 }

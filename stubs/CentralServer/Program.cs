@@ -14,6 +14,8 @@
  *   GET  api/account/desktop-workers → List<OnlineDesktopInfoDto> registered on the hub
  *   hub  hubs/account (SignalR)      → client calls "RegisterDesktopWorker"(OnlineDesktopInfoDto);
  *                                      server calls "Changed"(string area)
+ *   GET  api/workspace/orders        → WorkspaceOrderListDto {CursorUtc, Items[WorkspaceOrderLineDto]}
+ *   POST api/workspace/orders        ← WorkspaceOrderListDto; adds its Items to the account → {Count}
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
@@ -23,6 +25,7 @@ var app = builder.Build();
 
 app.MapAuth();
 app.MapAccount();
+app.MapOrders();
 
 app.Run();
 

@@ -7,6 +7,7 @@
  */
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Configuration;
+using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Api.Services.Pazaryeri;
@@ -62,6 +63,7 @@ public static class DesktopAppBootstrap
         services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
         services.AddSingleton<IAccountService, AccountService>();
         services.AddSingleton<AccountHubClient>();
+        services.AddSingleton<SiparisSyncService>();
 
         return services;
     }
@@ -71,5 +73,6 @@ public static class DesktopAppBootstrap
     {
         provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
+        provider.GetRequiredService<SiparisSyncService>().Start();
     }
 }

@@ -20,10 +20,9 @@ public class AccountPageTests
         ctx.Services.AddDesktopOn(app.GetTestServer().CreateHandler, auth);
 
         var cut = ctx.Render<AyarlarIletisim>();
-        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".settings-readonly").Count));
-
-        var values = cut.FindAll(".settings-readonly").Select(e => e.TextContent).ToArray();
-        Assert.Equal([$"{token}@eczane.test", "05550000000"], values); // phone: the session's, as the server has none
+        // phone: the session's, as the server has none
+        cut.WaitForAssertion(() => Assert.Equal([$"{token}@eczane.test", "05550000000"],
+            cut.FindAll(".settings-readonly").Select(e => e.TextContent).ToArray()));
         Assert.Equal(1, auth.RefreshCount);
 
         cut.FindAll("button")[button].Click();

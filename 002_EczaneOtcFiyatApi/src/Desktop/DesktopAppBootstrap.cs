@@ -32,6 +32,7 @@ public static class DesktopAppBootstrap
         services.AddSingleton<ILicenseAuthService, LicenseAuthService>();
         services.AddSingleton<UserAccessService>();
         services.AddSingleton<AppThemeService>();
+        services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
 
         return services;
     }

@@ -18,7 +18,7 @@ public class AyarlarHakkinda : ComponentBase
     private const string Gelistirici = "Deniz Arslan";
 
     // Surum bir kez okunur ve statik alanda tutulur.
-    private static readonly string Surum = SurumOku();
+    private static readonly string? Surum = SurumOku();
 
     private static string? SurumOku()
     {

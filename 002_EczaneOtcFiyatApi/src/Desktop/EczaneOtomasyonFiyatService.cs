@@ -1,0 +1,93 @@
+/*
+ * Keeps the pharmacy automation the pharmacist picked in one JSON file in the app-data folder, the
+ * way AppThemeService keeps the theme: the file is read once when the service is built, an unknown
+ * or unreadable value falls back to Tebeos, and each change writes the whole file. Read and write
+ * errors are swallowed, so the choice never stops the app.
+ */
+using System.Text.Json;
+
+namespace EczaneOtcFiyat.Api.Desktop;
+
+/// <summary>Seçili eczane otomasyonunu uygulama verisinde (otomasyon.json) saklar.</summary>
+public sealed class EczaneOtomasyonFiyatService : IEczaneOtomasyonFiyatService
+{
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+
+    private readonly string _path;
+    private readonly object _gate = new();
+    private EczaneOtomasyonTipi _secili;
+
+    public EczaneOtomasyonFiyatService(string? path = null)
+    {
+        _path = path ?? Path.Combine(DesktopAppBootstrap.GetAppDataDirectory(), "otomasyon.json");
+        _secili = Load();
+    }
+
+    public IEnumerable<EczaneOtomasyonTipi> DesteklenenTipler { get; } =
+        [EczaneOtomasyonTipi.Tebeos, EczaneOtomasyonTipi.Botanik, EczaneOtomasyonTipi.GenelYapistir];
+
+    public EczaneOtomasyonTipi SeciliTip
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _secili;
+            }
+        }
+    }
+
+    public void SetTip(EczaneOtomasyonTipi tip)
+    {
+        lock (_gate)
+        {
+            if (_secili == tip)
+            {
+                return;
+            }
+
+            _secili = tip;
+        }
+
+        Save(tip);
+    }
+
+    private EczaneOtomasyonTipi Load()
+    {
+        try
+        {
+            if (File.Exists(_path))
+            {
+                var kayit = JsonSerializer.Deserialize<Kayit>(File.ReadAllText(_path));
+                if (Enum.TryParse<EczaneOtomasyonTipi>(kayit?.Tip, ignoreCase: true, out var tip) && Enum.IsDefined(tip))
+                {
+                    return tip;
+                }
+            }
+        }
+        catch
+        {
+            // Ayar okunamazsa varsayılan ile devam et.
+        }
+
+        return EczaneOtomasyonTipi.Tebeos;
+    }
+
+    private void Save(EczaneOtomasyonTipi tip)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+            File.WriteAllText(_path, JsonSerializer.Serialize(new Kayit { Tip = tip.ToString() }, JsonOptions));
+        }
+        catch
+        {
+            // Otomasyon seçiminin kalıcılığı sessizce geçilir.
+        }
+    }
+
+    private sealed class Kayit
+    {
+        public string? Tip { get; set; }
+    }
+}

@@ -1,0 +1,110 @@
+using Bunit;
+using Bunit.TestDoubles;
+using EczaneOtcFiyat.Api.Components;
+using EczaneOtcFiyat.Api.Components.Layout;
+using EczaneOtcFiyat.Api.Components.Pages;
+using EczaneOtcFiyat.Api.Desktop;
+using EczaneOtcFiyat.Api.Services.Auth;
+using EczaneOtcFiyat.Tests.Shell;
+using EczaneOtcFiyat.Tests.TestSupport;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EczaneOtcFiyat.Tests.Pages;
+
+[Collection("app-theme.json")]
+public class SettingsPagesTests : BunitContext
+{
+    private readonly FakeLicenseAuth _auth = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+
+    public SettingsPagesTests()
+    {
+        Services.AddSingleton<ILicenseAuthService>(_auth);
+        Services.AddSingleton<UserAccessService>();
+        Services.AddSingleton<AppThemeService>();
+        Services.AddSingleton<IEczaneOtomasyonFiyatService>(new EczaneOtomasyonFiyatService(Path.Combine(_dir, "otomasyon.json")));
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void Settings_root_replaces_itself_with_the_first_page_the_user_may_open()
+    {
+        Render<AyarlarIndex>();
+
+        var nav = (BunitNavigationManager)Services.GetRequiredService<NavigationManager>();
+        Assert.EndsWith(Services.GetRequiredService<UserAccessService>().FirstSettingsPath, nav.Uri);
+        Assert.True(nav.History.Single().Options.ReplaceHistoryEntry);
+    }
+
+    [Fact]
+    public void Theme_page_marks_the_choice_the_service_reports_after_a_click()
+    {
+        using var guard = new ThemeFileGuard();
+        var cut = Render<DepoKartGorunum>();
+
+        cut.FindAll(".ff-mode-card")[1].Click();
+        cut.FindAll(".ff-accent-card")[1].Click();
+
+        var theme = Services.GetRequiredService<AppThemeService>();
+        Assert.Equal(("light", "ocean"), (theme.Current.Mode, theme.Current.Accent));
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("is-selected", cut.FindAll(".ff-mode-card")[1].ClassName);
+            Assert.Contains("is-selected", cut.FindAll(".ff-accent-card")[1].ClassName);
+            Assert.DoesNotContain("is-selected", cut.FindAll(".ff-mode-card")[0].ClassName);
+        });
+    }
+
+    [Fact]
+    public void Automation_page_lists_the_supported_types_and_keeps_the_one_chosen()
+    {
+        var cut = Render<AyarlarOtomasyon>();
+        var radios = cut.FindAll("input[type=radio]");
+        Assert.Equal(3, radios.Count);
+
+        radios[1].Change(true);
+
+        Assert.Equal(EczaneOtomasyonTipi.Botanik, Services.GetRequiredService<IEczaneOtomasyonFiyatService>().SeciliTip);
+        Assert.Contains("Şu an: <strong>Botanik</strong>", cut.Markup);
+    }
+
+    [Fact]
+    public void About_page_shows_the_version()
+    {
+        var cut = Render<AyarlarHakkinda>();
+
+        Assert.Matches(@"Sürüm \d+\.\d+\.\d+", cut.Find(".ff-version-pill").TextContent);
+    }
+
+    [Fact]
+    public void Settings_layout_links_every_settings_page_around_the_body()
+    {
+        var cut = Render<SettingsLayout>(p => p.Add(x => x.Body, "<p id=\"govde\">sayfa</p>"));
+
+        Assert.Equal(UserAccessService.AyarSayfalari.Select(s => s.Path.TrimStart('/')),
+            cut.FindAll(".settings-nav a").Select(a => a.GetAttribute("href")));
+        Assert.NotNull(cut.Find("#govde"));
+    }
+
+    [Fact]
+    public void Gate_shows_the_explanation_without_the_permission_and_the_content_once_granted()
+    {
+        var cut = Render<YetkiBekcisi>(p => p
+            .Add(x => x.Izin, "orders.view")
+            .Add(x => x.Aciklama, "Siparişleri görme izniniz yok.")
+            .AddChildContent("<p id=\"icerik\">siparişler</p>"));
+
+        Assert.Contains("Siparişleri görme izniniz yok.", cut.Find(".yetki-yok").TextContent);
+        Assert.Empty(cut.FindAll("#icerik"));
+
+        _auth.SignIn(FakeLicenseAuth.Owner());
+
+        cut.WaitForAssertion(() => Assert.NotNull(cut.Find("#icerik")));
+    }
+}

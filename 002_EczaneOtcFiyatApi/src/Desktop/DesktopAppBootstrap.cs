@@ -24,6 +24,8 @@ public static class DesktopAppBootstrap
     public static IServiceCollection AddEczaneOtcFiyatDesktop(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton<AppThemeService>();
+        services.AddSingleton<IssueReportUiService>();
+        services.AddSingleton<GecmisMenuService>();
 
         return services;
     }

@@ -33,6 +33,8 @@ public static class DesktopAppBootstrap
         services.AddSingleton<UserAccessService>();
         services.AddSingleton<AppThemeService>();
         services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
+        services.AddSingleton<IssueReportUiService>();
+        services.AddSingleton<GecmisMenuService>();
 
         return services;
     }

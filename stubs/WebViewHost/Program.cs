@@ -13,6 +13,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseStaticWebAssets();
 
 builder.Services.AddEczaneOtcFiyatDesktop(builder.Configuration);
+builder.Services.AddSingleton<IDesktopQuickAccessService, NullDesktopQuickAccessService>();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 var app = builder.Build();

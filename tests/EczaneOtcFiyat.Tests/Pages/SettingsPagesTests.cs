@@ -23,6 +23,9 @@ public class SettingsPagesTests : BunitContext
         Services.AddSingleton<ILicenseAuthService>(_auth);
         Services.AddSingleton<UserAccessService>();
         Services.AddSingleton<AppThemeService>();
+        Services.AddSingleton<IDesktopQuickAccessService, DesktopQuickAccessService>();
+        Services.AddSingleton<GecmisMenuService>();
+        Services.AddSingleton<IssueReportUiService>();
         Services.AddSingleton<IEczaneOtomasyonFiyatService>(new EczaneOtomasyonFiyatService(Path.Combine(_dir, "otomasyon.json")));
     }
 
@@ -30,6 +33,20 @@ public class SettingsPagesTests : BunitContext
     {
         base.Dispose(disposing);
         Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void Main_layout_goes_where_the_window_asks_and_its_header_opens_history_and_issue_report()
+    {
+        var cut = Render<MainLayout>(p => p.Add(x => x.Body, "<p>sayfa</p>"));
+
+        Services.GetRequiredService<IDesktopQuickAccessService>().RequestNavigate("/ayarlar/hakkinda");
+        cut.WaitForAssertion(() => Assert.EndsWith("/ayarlar/hakkinda", Services.GetRequiredService<NavigationManager>().Uri));
+
+        cut.FindAll("button").Single(b => b.TextContent == "Geçmiş").Click();
+        cut.FindAll("button").Single(b => b.TextContent == "Hata Bildir").Click();
+        Assert.True(Services.GetRequiredService<GecmisMenuService>().IsOpen);
+        Assert.True(Services.GetRequiredService<IssueReportUiService>().TakePending());
     }
 
     [Fact]

@@ -64,6 +64,9 @@ public static class DesktopAppBootstrap
         services.AddSingleton<IAccountService, AccountService>();
         services.AddSingleton<AccountHubClient>();
         services.AddSingleton<SiparisSyncService>();
+        services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
+        services.AddSingleton<IssueReportUiService>();
+        services.AddSingleton<GecmisMenuService>();
 
         return services;
     }

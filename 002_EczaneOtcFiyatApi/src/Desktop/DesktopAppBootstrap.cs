@@ -67,6 +67,7 @@ public static class DesktopAppBootstrap
         services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
         services.AddSingleton<IssueReportUiService>();
         services.AddSingleton<GecmisMenuService>();
+        services.AddSingleton<DepoKartGorunumService>();
 
         return services;
     }

@@ -16,6 +16,13 @@
  *                                      server calls "Changed"(string area)
  *   GET  api/workspace/orders        → WorkspaceOrderListDto {CursorUtc, Items[WorkspaceOrderLineDto]}
  *   POST api/workspace/orders        ← WorkspaceOrderListDto; adds its Items to the account → {Count}
+ *   GET  api/scraper/config          → ScraperConfigManifestDto (rules and announcements; starts from
+ *                                      kaynak-kurallari.json)
+ *   POST api/scraper/config          ← ScraperConfigManifestDto; replaces the manifest → 204
+ *   GET  api/scraper/health          → GlobalSourceHealthResponse (the base health with the last
+ *                                      15 minutes of client reports folded in)
+ *   POST api/scraper/health          ← GlobalSourceHealthResponse; replaces the base health → 204
+ *   POST api/scraper/telemetry       ← ClientScraperHealthReportDto → 202 | 400 for an unknown source
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
@@ -26,6 +33,7 @@ var app = builder.Build();
 app.MapAuth();
 app.MapAccount();
 app.MapOrders();
+app.MapHealth();
 
 app.Run();
 

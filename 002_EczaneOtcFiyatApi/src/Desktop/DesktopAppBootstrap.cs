@@ -68,6 +68,7 @@ public static class DesktopAppBootstrap
         services.AddSingleton<IssueReportUiService>();
         services.AddSingleton<GecmisMenuService>();
         services.AddSingleton<DepoKartGorunumService>();
+        services.AddSingleton<ScraperConfigSyncService>();
 
         return services;
     }
@@ -78,5 +79,6 @@ public static class DesktopAppBootstrap
         provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
         provider.GetRequiredService<SiparisSyncService>().Start();
+        provider.GetRequiredService<ScraperConfigSyncService>().Start();
     }
 }

@@ -9,6 +9,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace EczaneOtcFiyat.Shared.ScraperHealth;
 
@@ -84,8 +85,10 @@ public sealed class ScraperConfigManifestDto
 
     /// <summary>
     /// Built with a case-insensitive comparer, so "sancakecza" and "SancakEcza" address the same
-    /// rule, matching how the catalog's Find compares keys.
+    /// rule, matching how the catalog's Find compares keys; JSON reading fills this dictionary
+    /// rather than replacing it, so the comparer holds for a manifest read from the server too.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, ScraperSourceRuleDto> Sources { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

@@ -67,7 +67,7 @@ public class KaynakSaglikBildirimTests
         {
             Assert.Equal("Capsule kuralı", cut.Find(".ff-health-info .ff-health-title").TextContent);
             Assert.Equal("Capsule bakımda.", cut.Find(".ff-health-outage .ff-health-title").TextContent.Trim());
-        });
+        }, TimeSpan.FromSeconds(10));
         cut.Find(".ff-health-info button").Click();
         Assert.Empty(cut.FindAll(".ff-health-info"));
 

@@ -5,7 +5,6 @@
  * parts that run on their own once the root provider exists. The WPF window and the WebView share
  * that one root provider, so the services they share are singletons.
  */
-using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Configuration;
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;

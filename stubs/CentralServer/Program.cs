@@ -14,6 +14,10 @@
  *   GET  api/account/desktop-workers → List<OnlineDesktopInfoDto> registered on the hub
  *   hub  hubs/account (SignalR)      → client calls "RegisterDesktopWorker"(OnlineDesktopInfoDto);
  *                                      server calls "Changed"(string area)
+ *   GET  api/account/depots          → DepotCredentialListDto{Items[DepotCredentialDto{DepotKey, Username,
+ *                                      Password, LinkCode}]}
+ *   POST api/account/depots          ← DepotCredentialSaveRequest{Upserts, Deletes} → DepotCredentialResult
+ *                                      {Items} | 422 {Error}; the hub then sends "Changed"("depots")
  *   GET  api/workspace/orders        → WorkspaceOrderListDto {CursorUtc, Items[WorkspaceOrderLineDto]}
  *   POST api/workspace/orders        ← WorkspaceOrderListDto; adds its Items to the account → {Count}
  *   GET  api/scraper/config          → ScraperConfigManifestDto (rules and announcements; starts from
@@ -34,6 +38,7 @@ app.MapAuth();
 app.MapAccount();
 app.MapOrders();
 app.MapHealth();
+app.MapDepots();
 
 app.Run();
 

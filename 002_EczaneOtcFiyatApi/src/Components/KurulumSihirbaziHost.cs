@@ -551,10 +551,10 @@ public class KurulumSihirbaziHost : ComponentBase, IDisposable
     /// </summary>
     private void Degerlendir()
     {
-        // Once the done page is showing, later events cannot close it. For instance, once saved
-        // credentials make HasAnyConfiguredDepot true, the check below would otherwise close the
-        // dialog before the user sees the summary.
-        if (_acik && _adim == 3) return;
+        // Once the done page is showing, or while a save runs, later events cannot close it. For
+        // instance, the save applies the saved credentials (raising Changed) before it returns, and
+        // HasAnyConfiguredDepot would otherwise close the dialog before the user sees the summary.
+        if (_acik && (_adim == 3 || _kaydediliyor)) return;
 
         // Losing sign-in also forgets the skipped account, so a later sign-in can show the dialog
         // again.

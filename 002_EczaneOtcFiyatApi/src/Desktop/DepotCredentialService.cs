@@ -125,6 +125,7 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         {
             // Önbellekteki son değerler hemen uygulanır; başka hesaba ait önbellek Start'ta atılır.
             DepotCredentialApplier.Apply(_options.Value, snapshot, null);
+            _source?.Provider.Replace(snapshot);
         }
     }
 

@@ -38,7 +38,10 @@ public static class DesktopAppBootstrap
         services.AddSingleton<ILicenseAuthService, LicenseAuthService>();
         services.AddSingleton<UserAccessService>();
         services.AddSingleton<AppThemeService>();
-        services.Configure<DepoAyarlari>(configuration.GetSection("DepoAyarlari"));
+        // The options read the host's section with the account's synced depot values on top.
+        var depotSource = new DepotConfigurationSource();
+        services.AddSingleton(depotSource);
+        services.Configure<DepoAyarlari>(new ConfigurationBuilder().AddConfiguration(configuration).Add(depotSource).Build().GetSection("DepoAyarlari"));
         services.AddSingleton<ScraperRuntimeConfigStore>();
         services.AddSingleton<KaynakSaglikServisi>();
         services.AddSingleton<Ecza1CookieContainerHolder>();
@@ -68,6 +71,13 @@ public static class DesktopAppBootstrap
         services.AddSingleton<GecmisMenuService>();
         services.AddSingleton<DepoKartGorunumService>();
         services.AddSingleton<ScraperConfigSyncService>();
+        services.AddSingleton<DepotCredentialsClient>();
+        services.AddSingleton<IDepotCredentialCache, DepotCredentialCache>();
+        services.AddSingleton<Services.Tebrp.ITebrpHesapDeposu, Services.Tebrp.TebrpHesapDeposu>();
+        services.AddSingleton<DepotCredentialService>();
+        services.AddSingleton<IDepotCredentialGateway>(sp => sp.GetRequiredService<DepotCredentialService>());
+        // Only the desktop program and its WebView stand-in register through here.
+        services.AddSingleton(sp => new DesktopSettingsService(sp.GetRequiredService<IDepotCredentialGateway>()) { IsDesktopApp = true });
 
         return services;
     }
@@ -75,6 +85,8 @@ public static class DesktopAppBootstrap
     /// <summary>Kök sağlayıcı kurulduktan sonra arka plan parçalarını başlatır.</summary>
     public static void StartBackgroundServices(IServiceProvider provider)
     {
+        provider.GetRequiredService<DepotCredentialService>().Start();
+        provider.GetRequiredService<AccountHubClient>().AllowsMobileRelay = provider.GetRequiredService<DesktopSettingsService>().LoadAllowsMobileRelay();
         provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
         provider.GetRequiredService<SiparisSyncService>().Start();

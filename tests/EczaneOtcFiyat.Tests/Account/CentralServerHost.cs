@@ -21,6 +21,7 @@ public static class CentralServerHost
         app.MapAuth();
         app.MapAccount();
         app.MapHealth();
+        app.MapDepots();
         await app.StartAsync();
         return app;
     }

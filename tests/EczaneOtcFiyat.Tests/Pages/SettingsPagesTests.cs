@@ -39,6 +39,7 @@ public class SettingsPagesTests : BunitContext
     public void Main_layout_goes_where_the_window_asks_and_its_header_opens_history_and_issue_report()
     {
         ComponentFactories.AddStub<KaynakSaglikBildirim>();
+        ComponentFactories.AddStub<KurulumSihirbaziHost>();
         var cut = Render<MainLayout>(p => p.Add(x => x.Body, "<p>sayfa</p>"));
 
         Services.GetRequiredService<IDesktopQuickAccessService>().RequestNavigate("/ayarlar/hakkinda");

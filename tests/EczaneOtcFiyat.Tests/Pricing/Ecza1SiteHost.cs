@@ -41,15 +41,19 @@ internal sealed class Ecza1SiteHost : IAsyncDisposable
             ["DepoAyarlari:Ecza1:Password"] = sifre,
         }).Build();
         var services = new ServiceCollection().AddLogging().AddEczaneOtcFiyatDesktop(config);
+        Ecza1Istemcisi(services);
+        var sp = services.BuildServiceProvider();
+        sp.GetRequiredService<Ecza1DepoService>().MinIstekAraligiTest = TimeSpan.Zero;
+        return sp;
+    }
+
+    /// <summary>Points the program's Ecza1 client at this site.</summary>
+    public void Ecza1Istemcisi(IServiceCollection services) =>
         services.AddHttpClient(nameof(Ecza1DepoService)).ConfigurePrimaryHttpMessageHandler(sp =>
             new CerezIsleyici(this, sp.GetRequiredService<Ecza1CookieContainerHolder>().Container)
             {
                 InnerHandler = _app.GetTestServer().CreateHandler(),
             });
-        var sp = services.BuildServiceProvider();
-        sp.GetRequiredService<Ecza1DepoService>().MinIstekAraligiTest = TimeSpan.Zero;
-        return sp;
-    }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 

@@ -3,7 +3,8 @@
  * the current access token as a Bearer header on each request. Both GetAsync and SaveAsync first
  * call CreateRequest; a null request means no usable token, and the method returns a failed result
  * with status code 0 without any network call. Responses are mapped to result records whose
- * ErrorStatusCode is 0 on success and the HTTP status otherwise.
+ * ErrorStatusCode is 0 on success and the HTTP status otherwise; the Status, Error and Items that
+ * DepotCredentialService reads are derived from those (404/405: a server without depot support).
  */
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -69,9 +70,9 @@ public sealed class DepotCredentialsClient
             return new DepotFetchResult(Ok: true, DualFeatureUnlocked: false, Grup: null, ErrorStatusCode: 0);
         }
 
-        // A Grup is built only when Depo is present, and it pairs Depo with Aktif;
-        // DualFeatureUnlocked is passed through unchanged.
-        return new DepotFetchResult(Ok: true, DualFeatureUnlocked: body.DualFeatureUnlocked, Grup: body.Depo is null ? null : new DepotCredentialGrup(body.Depo, body.Aktif), ErrorStatusCode: 0);
+        // The Grup carries the account's depot list; DualFeatureUnlocked is passed through
+        // unchanged.
+        return new DepotFetchResult(Ok: true, DualFeatureUnlocked: body.DualFeatureUnlocked, Grup: new DepotCredentialGrup(body.Items), ErrorStatusCode: 0);
     }
 
     /// <summary>POST /api/account/depots — kaydet ya da yenile.</summary>
@@ -93,7 +94,7 @@ public sealed class DepotCredentialsClient
         }
 
         // A 422, 409 or 500 body is parsed like a 2xx body, so a 409 that carries a result gives
-        // Ok true with ErrorStatusCode 0; the caller must inspect Result to tell them apart.
+        // Ok true with ErrorStatusCode 0; Status tells them apart by the result's Error.
         var result = await response.Content.ReadFromJsonAsync<DepotCredentialResult>(JsonOptions, cancellationToken).ConfigureAwait(false);
         if (result is null)
         {
@@ -121,4 +122,57 @@ public sealed class DepotCredentialsClient
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         return request;
     }
+}
+
+/// <summary>Sunucunun depo şeması karşısındaki durumu.</summary>
+public enum DepotServerStatus
+{
+    Ok,
+    /// <summary>Sunucuda depo uçları yok (404/405).</summary>
+    Unsupported,
+    /// <summary>Oturum yok, süresi dolmuş ya da yetki yok (belirteç yok, 401, 403).</summary>
+    Unauthorized,
+    Failed,
+}
+
+/// <summary>Hesabın depo listesi.</summary>
+public sealed record DepotCredentialGrup(IReadOnlyList<DepotCredentialDto> Items);
+
+/// <summary>GET sonucu; Status, Error ve Items istemcinin koyduklarından türetilir.</summary>
+public sealed record DepotFetchResult(bool Ok, bool DualFeatureUnlocked, DepotCredentialGrup? Grup, int ErrorStatusCode)
+{
+    public DepotServerStatus Status => DepotStatus.Of(Ok, null, ErrorStatusCode);
+    public string? Error => DepotStatus.ErrorOf(Ok, null, ErrorStatusCode);
+    public IReadOnlyList<DepotCredentialDto> Items => Grup?.Items ?? [];
+}
+
+/// <summary>POST sonucu; gövdesinde Error taşıyan 409/422/500 yanıtı da başarısızdır.</summary>
+public sealed record DepotSaveOutcome(bool Ok, DepotCredentialResult? Result, bool DualFeatureUnlocked, int ErrorStatusCode)
+{
+    public DepotServerStatus Status => DepotStatus.Of(Ok, Result?.Error, ErrorStatusCode);
+    public string? Error => DepotStatus.ErrorOf(Ok, Result?.Error, ErrorStatusCode);
+}
+
+/// <summary>HTTP durumunu depo durumuna ve kullanıcıya gösterilecek metne çevirir.</summary>
+internal static class DepotStatus
+{
+    public static DepotServerStatus Of(bool ok, string? error, int code) =>
+        ok && error is null ? DepotServerStatus.Ok
+        : ok ? DepotServerStatus.Failed
+        : code switch
+        {
+            0 or 401 or 403 => DepotServerStatus.Unauthorized,
+            404 or 405 => DepotServerStatus.Unsupported,
+            _ => DepotServerStatus.Failed,
+        };
+
+    public static string? ErrorOf(bool ok, string? error, int code) =>
+        ok ? error : code switch
+        {
+            0 => "Oturum açık değil.",
+            401 => "Oturumunuzun süresi dolmuş. Lütfen yeniden giriş yapın.",
+            403 => "Bu işlem için yetkiniz yok.",
+            404 or 405 => "Sunucu depo bilgilerini desteklemiyor.",
+            _ => $"Sunucu hatası ({code}).",
+        };
 }

@@ -68,6 +68,7 @@ public sealed class KurulumSihirbaziTests : IAsyncLifetime
         var kayit = Assert.Single((await http.GetFromJsonAsync<DepotCredentialListDto>("api/account/depots"))!.Items);
         Assert.Equal(("Ecza1", "gln", "sifre"), (kayit.DepotKey, kayit.Username, kayit.Password));
 
+        await _ctx.Services.GetRequiredService<DepotCredentialService>().SyncNowAsync();
         var ecza1 = _ctx.Services.GetRequiredService<Ecza1DepoService>();
         ecza1.MinIstekAraligiTest = TimeSpan.Zero;
         Assert.True(ecza1.HasConfiguredCredentials());

@@ -69,7 +69,7 @@ public class KaynakSaglikBildirimTests
             Assert.Equal("Capsule bakımda.", cut.Find(".ff-health-outage .ff-health-title").TextContent.Trim());
         }, TimeSpan.FromSeconds(10));
         cut.Find(".ff-health-info button").Click();
-        Assert.Empty(cut.FindAll(".ff-health-info"));
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".ff-health-info")));
 
         cut.FindAll(".ff-health-outage button")[1].Click();
         var satirlar = cut.FindAll(".ff-health-item");

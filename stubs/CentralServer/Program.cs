@@ -16,6 +16,9 @@
  *                                      server calls "Changed"(string area)
  *   GET  api/workspace/orders        → WorkspaceOrderListDto {CursorUtc, Items[WorkspaceOrderLineDto]}
  *   POST api/workspace/orders        ← WorkspaceOrderListDto; adds its Items to the account → {Count}
+ *   GET  api/catalog/search?q=       → List<CatalogSearchHitDto> over katalog.json
+ *   GET  api/catalog/snapshot        → the catalogue as gzip JSON (CatalogSnapshotCodec) of CatalogSnapshotDto
+ *   POST api/catalog/issues          ← CatalogIssueReportRequest; kept for the account → {Count}
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
@@ -26,6 +29,7 @@ var app = builder.Build();
 app.MapAuth();
 app.MapAccount();
 app.MapOrders();
+app.MapCatalog();
 
 app.Run();
 

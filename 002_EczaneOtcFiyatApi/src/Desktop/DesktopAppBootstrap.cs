@@ -7,7 +7,9 @@
  */
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Configuration;
+using EczaneOtcFiyat.Api.Desktop.FiyatKoprusu;
 using EczaneOtcFiyat.Api.Services.Auth;
+using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Api.Services.Pazaryeri;
@@ -67,6 +69,18 @@ public static class DesktopAppBootstrap
         services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
         services.AddSingleton<IssueReportUiService>();
         services.AddSingleton<GecmisMenuService>();
+        services.AddSingleton<ICatalogSearchClient, CatalogSearchClient>();
+        services.AddSingleton<LocalCatalogService>();
+        services.AddSingleton<ILocalCatalogService>(sp => sp.GetRequiredService<LocalCatalogService>());
+        services.AddSingleton<UrunSonucTahtaService>();
+        services.AddSingleton<AramaKayitService>();
+        services.AddSingleton<FiyatGecmisiService>();
+        services.AddSingleton<FavoriUrunlerService>();
+        services.AddSingleton<FavoriFiyatIzlemeService>();
+        services.AddSingleton<IDesktopBarcodeLookupService, DesktopBarcodeLookupService>();
+        services.AddSingleton<TevziUrunlerService>();
+        services.AddSingleton<EczaneYazilimService>();
+        services.AddSingleton<BotanikFiyatKopruService>();
 
         return services;
     }
@@ -77,5 +91,6 @@ public static class DesktopAppBootstrap
         provider.GetRequiredService<AccountHubClient>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
         provider.GetRequiredService<SiparisSyncService>().Start();
+        provider.GetRequiredService<LocalCatalogService>().Start();
     }
 }

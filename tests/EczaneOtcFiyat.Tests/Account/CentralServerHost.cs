@@ -20,6 +20,7 @@ public static class CentralServerHost
         var app = builder.Build();
         app.MapAuth();
         app.MapAccount();
+        app.MapCatalog();
         await app.StartAsync();
         return app;
     }

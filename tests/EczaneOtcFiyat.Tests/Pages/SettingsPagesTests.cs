@@ -6,6 +6,7 @@ using EczaneOtcFiyat.Api.Components.Pages;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Tests.Shell;
+using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Tests.TestSupport;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,6 +28,10 @@ public class SettingsPagesTests : BunitContext
         Services.AddSingleton<GecmisMenuService>();
         Services.AddSingleton<IssueReportUiService>();
         Services.AddSingleton<IEczaneOtomasyonFiyatService>(new EczaneOtomasyonFiyatService(Path.Combine(_dir, "otomasyon.json")));
+        Services.AddSingleton(new AramaKayitService(Path.Combine(_dir, "arama-gecmisi.json")));
+        Services.AddSingleton<UrunSonucTahtaService>();
+        Services.AddHttpClient();
+        Services.AddSingleton<ICatalogSearchClient, CatalogSearchClient>();
     }
 
     protected override void Dispose(bool disposing)
@@ -46,7 +51,8 @@ public class SettingsPagesTests : BunitContext
         cut.FindAll("button").Single(b => b.TextContent == "Geçmiş").Click();
         cut.FindAll("button").Single(b => b.TextContent == "Hata Bildir").Click();
         Assert.True(Services.GetRequiredService<GecmisMenuService>().IsOpen);
-        Assert.True(Services.GetRequiredService<IssueReportUiService>().TakePending());
+        cut.WaitForAssertion(() => Assert.Contains("Henüz arama yapılmadı.", cut.Find(".gecmis-menu").TextContent));
+        cut.WaitForAssertion(() => Assert.Contains("Katalog hatası bildir", cut.Find("#issue-report-title").TextContent));
     }
 
     [Fact]

@@ -41,15 +41,18 @@ internal sealed class Ecza1SiteHost : IAsyncDisposable
             ["DepoAyarlari:Ecza1:Password"] = sifre,
         }).Build();
         var services = new ServiceCollection().AddLogging().AddEczaneOtcFiyatDesktop(config);
-        services.AddHttpClient(nameof(Ecza1DepoService)).ConfigurePrimaryHttpMessageHandler(sp =>
-            new CerezIsleyici(this, sp.GetRequiredService<Ecza1CookieContainerHolder>().Container)
-            {
-                InnerHandler = _app.GetTestServer().CreateHandler(),
-            });
+        services.AddHttpClient(nameof(Ecza1DepoService)).ConfigurePrimaryHttpMessageHandler(Isleyici);
         var sp = services.BuildServiceProvider();
         sp.GetRequiredService<Ecza1DepoService>().MinIstekAraligiTest = TimeSpan.Zero;
         return sp;
     }
+
+    /// <summary>The handler in front of the site, for a service provider built on the program's registrations.</summary>
+    public HttpMessageHandler Isleyici(IServiceProvider sp) =>
+        new CerezIsleyici(this, sp.GetRequiredService<Ecza1CookieContainerHolder>().Container)
+        {
+            InnerHandler = _app.GetTestServer().CreateHandler(),
+        };
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 

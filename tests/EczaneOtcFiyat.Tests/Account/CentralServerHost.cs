@@ -1,5 +1,6 @@
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Services.Auth;
+using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Stubs.CentralServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -35,6 +36,9 @@ public static class CentralServerHost
         services.AddEczaneOtcFiyatDesktop(config);
         services.AddSingleton(auth);
         services.AddHttpClient("LicenseServer").ConfigurePrimaryHttpMessageHandler(handler);
+        // The fetched catalogue goes to a temporary file, not the user's app-data folder.
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<LocalCatalogService>(sp,
+            Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json.gz")));
         return services;
     }
 }

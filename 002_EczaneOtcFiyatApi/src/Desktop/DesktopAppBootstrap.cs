@@ -6,7 +6,9 @@
  * that one root provider, so the services they share are singletons.
  */
 using EczaneOtcFiyat.Api.Configuration;
+using EczaneOtcFiyat.Api.Desktop.FiyatKoprusu;
 using EczaneOtcFiyat.Api.Services.Auth;
+using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Api.Services.Pazaryeri;
@@ -78,6 +80,18 @@ public static class DesktopAppBootstrap
         services.AddSingleton<IDepotCredentialGateway>(sp => sp.GetRequiredService<DepotCredentialService>());
         // Only the desktop program and its WebView stand-in register through here.
         services.AddSingleton(sp => new DesktopSettingsService(sp.GetRequiredService<IDepotCredentialGateway>()) { IsDesktopApp = true });
+        services.AddSingleton<ICatalogSearchClient, CatalogSearchClient>();
+        services.AddSingleton<LocalCatalogService>();
+        services.AddSingleton<ILocalCatalogService>(sp => sp.GetRequiredService<LocalCatalogService>());
+        services.AddSingleton<UrunSonucTahtaService>();
+        services.AddSingleton<AramaKayitService>();
+        services.AddSingleton<FiyatGecmisiService>();
+        services.AddSingleton<FavoriUrunlerService>();
+        services.AddSingleton<FavoriFiyatIzlemeService>();
+        services.AddSingleton<IDesktopBarcodeLookupService, DesktopBarcodeLookupService>();
+        services.AddSingleton<TevziUrunlerService>();
+        services.AddSingleton<EczaneYazilimService>();
+        services.AddSingleton<BotanikFiyatKopruService>();
 
         return services;
     }
@@ -91,5 +105,6 @@ public static class DesktopAppBootstrap
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
         provider.GetRequiredService<SiparisSyncService>().Start();
         provider.GetRequiredService<ScraperConfigSyncService>().Start();
+        provider.GetRequiredService<LocalCatalogService>().Start();
     }
 }

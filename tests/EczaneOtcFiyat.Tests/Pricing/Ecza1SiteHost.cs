@@ -49,11 +49,14 @@ internal sealed class Ecza1SiteHost : IAsyncDisposable
 
     /// <summary>Points the program's Ecza1 client at this site.</summary>
     public void Ecza1Istemcisi(IServiceCollection services) =>
-        services.AddHttpClient(nameof(Ecza1DepoService)).ConfigurePrimaryHttpMessageHandler(sp =>
-            new CerezIsleyici(this, sp.GetRequiredService<Ecza1CookieContainerHolder>().Container)
-            {
-                InnerHandler = _app.GetTestServer().CreateHandler(),
-            });
+        services.AddHttpClient(nameof(Ecza1DepoService)).ConfigurePrimaryHttpMessageHandler(Isleyici);
+
+    /// <summary>The handler in front of the site, for a service provider built on the program's registrations.</summary>
+    public HttpMessageHandler Isleyici(IServiceProvider sp) =>
+        new CerezIsleyici(this, sp.GetRequiredService<Ecza1CookieContainerHolder>().Container)
+        {
+            InnerHandler = _app.GetTestServer().CreateHandler(),
+        };
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 

@@ -68,10 +68,11 @@ public class KaynakSaglikBildirimTests
             Assert.Equal("Capsule kuralı", cut.Find(".ff-health-info .ff-health-title").TextContent);
             Assert.Equal("Capsule bakımda.", cut.Find(".ff-health-outage .ff-health-title").TextContent.Trim());
         }, TimeSpan.FromSeconds(10));
-        cut.Find(".ff-health-info button").Click();
+        cut.InvokeAsync(() => cut.Find(".ff-health-info button").Click());
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".ff-health-info")));
 
-        cut.FindAll(".ff-health-outage button")[1].Click();
+        cut.InvokeAsync(() => cut.FindAll(".ff-health-outage button")[1].Click());
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".ff-health-item")));
         var satirlar = cut.FindAll(".ff-health-item");
         Assert.Equal(ScraperSourceCatalog.All.Select(k => k.DisplayName), satirlar.Select(s => s.QuerySelector(".ff-health-item-name")!.TextContent));
         var capsule = satirlar.Single(s => s.TextContent.Contains("Capsule bakımda."));

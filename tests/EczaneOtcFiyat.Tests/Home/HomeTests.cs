@@ -55,7 +55,8 @@ public sealed class HomeTests : BunitContext, IAsyncLifetime
     {
         await _merkez.DisposeAsync();
         await _ecza1.DisposeAsync();
-        Directory.Delete(_dir, true);
+        // A background save may still be writing into the folder; a leftover temp folder is harmless.
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
     private static void Okut(IRenderedComponent<Api.Components.Pages.Home> cut, string metin)

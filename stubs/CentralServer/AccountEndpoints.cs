@@ -9,6 +9,7 @@
 using System.Collections.Concurrent;
 using EczaneOtcFiyat.Shared.Admin;
 using EczaneOtcFiyat.Shared.Auth;
+using EczaneOtcFiyat.Shared.Mobile;
 using Microsoft.AspNetCore.SignalR;
 
 namespace EczaneOtcFiyat.Stubs.CentralServer;
@@ -83,6 +84,9 @@ public sealed class AccountStore
 
     /// <summary>Connection id → (account, what the desktop registered).</summary>
     public ConcurrentDictionary<string, (string Account, OnlineDesktopInfoDto Info)> Workers { get; } = new();
+
+    /// <summary>Phone scan request id → (account, the price updates its desktop worker sent).</summary>
+    public ConcurrentDictionary<Guid, (string Account, List<MobilePriceUpdateDto> Updates)> MobileScans { get; } = new();
 
     public AccountProfileDto ProfileOf(string account) =>
         Profiles.GetOrAdd(account, a => new AccountProfileDto { Email = $"{a}@eczane.test" });

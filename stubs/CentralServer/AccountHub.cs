@@ -2,9 +2,11 @@
  * The account hub of the central server stand-in (hubs/account). A connection must carry a bearer
  * token (Authorization header, or access_token in the query as browsers send it); it joins its
  * account's group, which AccountEndpoints announces "Changed"(area) to. "RegisterDesktopWorker"
- * records the machine the desktop reports until the connection closes.
+ * records the machine the desktop reports until the connection closes. "SendMobilePriceUpdate" keeps
+ * a desktop's price update for a phone scan of its account (MobileEndpoints passes the scan on).
  */
 using EczaneOtcFiyat.Shared.Admin;
+using EczaneOtcFiyat.Shared.Mobile;
 using Microsoft.AspNetCore.SignalR;
 
 namespace EczaneOtcFiyat.Stubs.CentralServer;
@@ -27,6 +29,13 @@ public sealed class AccountHub(AccountStore store) : Hub
     {
         if (Account() is { } account)
             store.Workers[Context.ConnectionId] = (account, info);
+    }
+
+    public void SendMobilePriceUpdate(MobilePriceUpdateDto update)
+    {
+        if (store.MobileScans.TryGetValue(update.RequestId, out var scan) && scan.Account == Account())
+            lock (scan.Updates)
+                scan.Updates.Add(update);
     }
 
     public override Task OnDisconnectedAsync(Exception? exception)

@@ -12,8 +12,18 @@
  *   POST api/account/phone-change    → the same, for the phone
  *   POST api/account/changes/{area}  → 204; the hub sends "Changed"(area) to the account's connections
  *   GET  api/account/desktop-workers → List<OnlineDesktopInfoDto> registered on the hub
- *   hub  hubs/account (SignalR)      → client calls "RegisterDesktopWorker"(OnlineDesktopInfoDto);
- *                                      server calls "Changed"(string area)
+ *   hub  hubs/account (SignalR)      → client calls "RegisterDesktopWorker"(OnlineDesktopInfoDto) and
+ *                                      "SendMobilePriceUpdate"(MobilePriceUpdateDto); server calls
+ *                                      "Changed"(string area) and "MobileScanRequested"(MobilePriceScanCommandDto)
+ *   POST api/mobile/pairing-code     → MobilePairingCodeResponse{Code, QrPayload, ExpiresAt} (2 minutes, single use)
+ *   GET  api/mobile/devices          → List<MobileDeviceDto> of the account's paired phones
+ *   DELETE api/mobile/devices/{id}   → 204 | 404 when not the account's phone
+ *   POST api/mobile/pair             ← MobilePairRequest{Code, DeviceName, Platform, AppVersion, UserDisplayName}
+ *                                      (the phone) → MobilePairResponse{DeviceId, DeviceToken} | 400 {Error}
+ *   POST api/mobile/scan             ← MobilePriceScanCommandDto, bearer = device token → 202
+ *                                      MobileScanAccepted{RequestId, WorkerMachineName} | 503 {Error} without
+ *                                      a relaying desktop; the hub sends the command to that desktop
+ *   GET  api/mobile/scan/{requestId} → List<MobilePriceUpdateDto> the desktop sent back so far (device token)
  *   GET  api/account/depots          → DepotCredentialListDto{Items[DepotCredentialDto{DepotKey, Username,
  *                                      Password, LinkCode}]}
  *   POST api/account/depots          ← DepotCredentialSaveRequest{Upserts, Deletes} → DepotCredentialResult
@@ -39,6 +49,7 @@ app.MapAccount();
 app.MapOrders();
 app.MapHealth();
 app.MapDepots();
+app.MapMobile();
 
 app.Run();
 

@@ -4,16 +4,19 @@
  * follows ILicenseAuthService.StateChanged once Start has run. On every (re)connect it registers
  * this machine as a desktop worker (name, version, whether it relays phone scans) and raises
  * Connected. The server calls "Changed"(area) when an account area changes ("depots", "all", ...),
- * which is raised as Changed. The connection's HTTP handler is the named LicenseServer client's.
+ * which is raised as Changed. As the mobile bridge's transport, the server's "MobileScanRequested"
+ * (a paired phone's scan command) is raised as MobileScanRequested, and each price update goes back
+ * through "SendMobilePriceUpdate". The connection's HTTP handler is the named LicenseServer client's.
  */
 using System.Reflection;
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Shared.Admin;
+using EczaneOtcFiyat.Shared.Mobile;
 using Microsoft.AspNetCore.SignalR.Client;
 
 namespace EczaneOtcFiyat.Api.Desktop;
 
-public sealed class AccountHubClient : IDisposable, IAsyncDisposable
+public sealed class AccountHubClient : IMobileBridgeTransport, IDisposable, IAsyncDisposable
 {
     private const string HubPath = "hubs/account";
 
@@ -43,6 +46,9 @@ public sealed class AccountHubClient : IDisposable, IAsyncDisposable
 
     /// <summary>Hub bağlantısı kuruldu ya da yeniden kuruldu.</summary>
     public event Action? Connected;
+
+    /// <summary>Eşleşmiş bir telefondan fiyat tarama komutu geldi.</summary>
+    public event Action<MobilePriceScanCommandDto>? MobileScanRequested;
 
     public bool IsConnected => _connection?.State == HubConnectionState.Connected;
 
@@ -79,6 +85,23 @@ public sealed class AccountHubClient : IDisposable, IAsyncDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Masaüstü çalışanı hesap hub'ına kaydedilemedi.");
+        }
+    }
+
+    /// <summary>Fiyat güncellemesini hub üzerinden telefona iletir (bağlı değilse bir şey yapmaz).</summary>
+    public async Task SendMobilePriceUpdateAsync(MobilePriceUpdateDto update, CancellationToken cancellationToken)
+    {
+        var connection = _connection;
+        if (connection is not { State: HubConnectionState.Connected })
+            return;
+
+        try
+        {
+            await connection.InvokeAsync("SendMobilePriceUpdate", update, cancellationToken);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Mobil fiyat güncellemesi hub'a gönderilemedi.");
         }
     }
 
@@ -146,6 +169,7 @@ public sealed class AccountHubClient : IDisposable, IAsyncDisposable
             .WithAutomaticReconnect()
             .Build();
         connection.On<string>("Changed", area => Changed?.Invoke(area));
+        connection.On<MobilePriceScanCommandDto>("MobileScanRequested", command => MobileScanRequested?.Invoke(command));
         connection.Reconnected += _ => OnConnectedAsync();
         return connection;
     }

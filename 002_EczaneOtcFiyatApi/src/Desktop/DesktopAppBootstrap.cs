@@ -65,6 +65,8 @@ public static class DesktopAppBootstrap
         services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
         services.AddSingleton<IAccountService, AccountService>();
         services.AddSingleton<AccountHubClient>();
+        services.AddSingleton<IMobileBridgeTransport>(sp => sp.GetRequiredService<AccountHubClient>());
+        services.AddSingleton<MobileDevicesClient>();
         services.AddSingleton<SiparisSyncService>();
         services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
         services.AddSingleton<IssueReportUiService>();

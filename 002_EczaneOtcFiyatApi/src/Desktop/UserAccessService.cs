@@ -15,6 +15,7 @@ public sealed class UserAccessService : IDisposable
     [
         ("/ayarlar/gorunum", "Görünüm", null),
         ("/ayarlar/otomasyon", "Otomasyon", null),
+        ("/ayarlar/mobil", "Mobil Cihazlar", null),
         ("/ayarlar/iletisim", "İletişim", null),
         ("/ayarlar/hakkinda", "Hakkında", null)
     ];

@@ -22,6 +22,7 @@ public static class CentralServerHost
         app.MapAccount();
         app.MapHealth();
         app.MapDepots();
+        app.MapMobile();
         await app.StartAsync();
         return app;
     }

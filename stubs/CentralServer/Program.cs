@@ -37,6 +37,9 @@
  *                                      15 minutes of client reports folded in)
  *   POST api/scraper/health          ← GlobalSourceHealthResponse; replaces the base health → 204
  *   POST api/scraper/telemetry       ← ClientScraperHealthReportDto → 202 | 400 for an unknown source
+ *   GET  api/catalog/search?q=       → List<CatalogSearchHitDto> over katalog.json
+ *   GET  api/catalog/snapshot        → the catalogue as gzip JSON (CatalogSnapshotCodec) of CatalogSnapshotDto
+ *   POST api/catalog/issues          ← CatalogIssueReportRequest; kept for the account → {Count}
  */
 using EczaneOtcFiyat.Stubs.CentralServer;
 
@@ -49,6 +52,7 @@ app.MapAccount();
 app.MapOrders();
 app.MapHealth();
 app.MapDepots();
+app.MapCatalog();
 app.MapMobile();
 
 app.Run();

@@ -67,6 +67,8 @@ public static class DesktopAppBootstrap
         services.AddScoped<IFiyatOrchestrationService, FiyatOrchestrationService>();
         services.AddSingleton<IAccountService, AccountService>();
         services.AddSingleton<AccountHubClient>();
+        services.AddSingleton<IMobileBridgeTransport>(sp => sp.GetRequiredService<AccountHubClient>());
+        services.AddSingleton<MobileDevicesClient>();
         services.AddSingleton<SiparisSyncService>();
         services.AddSingleton<IEczaneOtomasyonFiyatService, EczaneOtomasyonFiyatService>();
         services.AddSingleton<IssueReportUiService>();
@@ -92,6 +94,7 @@ public static class DesktopAppBootstrap
         services.AddSingleton<TevziUrunlerService>();
         services.AddSingleton<EczaneYazilimService>();
         services.AddSingleton<BotanikFiyatKopruService>();
+        services.AddSingleton<MobilePriceBridgeService>();
 
         return services;
     }
@@ -102,6 +105,7 @@ public static class DesktopAppBootstrap
         provider.GetRequiredService<DepotCredentialService>().Start();
         provider.GetRequiredService<AccountHubClient>().AllowsMobileRelay = provider.GetRequiredService<DesktopSettingsService>().LoadAllowsMobileRelay();
         provider.GetRequiredService<AccountHubClient>().Start();
+        provider.GetRequiredService<MobilePriceBridgeService>().Start();
         _ = provider.GetRequiredService<ILicenseAuthService>().RefreshSessionAsync();
         provider.GetRequiredService<SiparisSyncService>().Start();
         provider.GetRequiredService<ScraperConfigSyncService>().Start();

@@ -24,6 +24,7 @@ public static class CentralServerHost
         app.MapHealth();
         app.MapDepots();
         app.MapCatalog();
+        app.MapMobile();
         await app.StartAsync();
         return app;
     }

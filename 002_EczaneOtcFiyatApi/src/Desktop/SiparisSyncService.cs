@@ -180,7 +180,7 @@ public sealed class SiparisSyncService : IDisposable
             }
             else
             {
-                hata = HataMetni(response.StatusCode);
+                hata = LicenseServerRequest.HataMetni(response.StatusCode);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
@@ -235,12 +235,6 @@ public sealed class SiparisSyncService : IDisposable
         Changed?.Invoke();
     }
 
-    private static string HataMetni(HttpStatusCode status) => status switch
-    {
-        HttpStatusCode.Unauthorized => "Oturumunuzun süresi dolmuş. Lütfen yeniden giriş yapın.",
-        HttpStatusCode.Forbidden => "Bu işlem için yetkiniz yok.",
-        _ => $"Sunucu hatası ({(int)status})."
-    };
 
     private static TimeZoneInfo TurkiyeSaatiBul()
     {

@@ -5,8 +5,6 @@
  * registered e-mail address. With no token nothing is sent. Failures never throw: the profile
  * comes back null, and a change request answers with the server's error text or a status text.
  */
-using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using EczaneOtcFiyat.Shared.Auth;
@@ -28,7 +26,7 @@ public sealed class AccountService : IAccountService
 
     public async Task<AccountProfileDto?> GetProfileAsync()
     {
-        using HttpRequestMessage? request = CreateRequest(HttpMethod.Get, "api/account/profile");
+        using HttpRequestMessage? request = LicenseServerRequest.Create(_auth, HttpMethod.Get, "api/account/profile");
         if (request == null)
             return null;
 
@@ -57,7 +55,7 @@ public sealed class AccountService : IAccountService
     /// </summary>
     private async Task<(bool Ok, string? Success, string? Error)> RequestChangeAsync(string path, string sentText)
     {
-        using HttpRequestMessage? request = CreateRequest(HttpMethod.Post, path);
+        using HttpRequestMessage? request = LicenseServerRequest.Create(_auth, HttpMethod.Post, path);
         if (request == null)
             return (false, null, "Oturum açık değil.");
 
@@ -68,7 +66,7 @@ public sealed class AccountService : IAccountService
             if (response.IsSuccessStatusCode && body is not { Success: false })
                 return (true, string.IsNullOrWhiteSpace(body?.Message) ? sentText : body.Message, null);
 
-            return (false, null, string.IsNullOrWhiteSpace(body?.Error) ? HataMetni(response.StatusCode) : body.Error);
+            return (false, null, string.IsNullOrWhiteSpace(body?.Error) ? LicenseServerRequest.HataMetni(response.StatusCode) : body.Error);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -88,22 +86,4 @@ public sealed class AccountService : IAccountService
             return null;
         }
     }
-
-    private HttpRequestMessage? CreateRequest(HttpMethod method, string path)
-    {
-        string? token = _auth.Current?.AccessToken;
-        if (string.IsNullOrWhiteSpace(token))
-            return null;
-
-        var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return request;
-    }
-
-    private static string HataMetni(HttpStatusCode status) => status switch
-    {
-        HttpStatusCode.Unauthorized => "Oturumunuzun süresi dolmuş. Lütfen yeniden giriş yapın.",
-        HttpStatusCode.Forbidden => "Bu işlem için yetkiniz yok.",
-        _ => $"Sunucu hatası ({(int)status})."
-    };
 }

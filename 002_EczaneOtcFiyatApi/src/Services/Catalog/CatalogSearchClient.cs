@@ -5,8 +5,6 @@
  * answers with its error text. Failures never throw (a cancelled search does): a call answers with
  * the server's status text or "Sunucuya ulaşılamadı.".
  */
-using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using EczaneOtcFiyat.Api.Services.Auth;
@@ -38,7 +36,7 @@ public sealed class CatalogSearchClient : ICatalogSearchClient
 
     public async Task<(IReadOnlyList<CatalogSearchHitDto> Hits, string? Error)> SearchAsync(string query, CancellationToken cancellationToken)
     {
-        using var request = CreateRequest(HttpMethod.Get, "api/catalog/search?q=" + Uri.EscapeDataString(query.Trim()));
+        using var request = LicenseServerRequest.Create(_auth, HttpMethod.Get, "api/catalog/search?q=" + Uri.EscapeDataString(query.Trim()));
         if (request is null)
             return ([], OturumYok);
 
@@ -46,7 +44,7 @@ public sealed class CatalogSearchClient : ICatalogSearchClient
         {
             using var response = await _httpClient.SendAsync(request, cancellationToken);
             if (!response.IsSuccessStatusCode)
-                return ([], HataMetni(response.StatusCode));
+                return ([], LicenseServerRequest.HataMetni(response.StatusCode));
             return (await response.Content.ReadFromJsonAsync<List<CatalogSearchHitDto>>(JsonOptions, cancellationToken) ?? [], null);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException
@@ -58,7 +56,7 @@ public sealed class CatalogSearchClient : ICatalogSearchClient
 
     public async Task<(bool Ok, string? Error)> ReportIssueAsync(CatalogIssueReportRequest report)
     {
-        using var request = CreateRequest(HttpMethod.Post, "api/catalog/issues");
+        using var request = LicenseServerRequest.Create(_auth, HttpMethod.Post, "api/catalog/issues");
         if (request is null)
             return (false, "Bildirim için oturum açın.");
 
@@ -66,29 +64,11 @@ public sealed class CatalogSearchClient : ICatalogSearchClient
         try
         {
             using var response = await _httpClient.SendAsync(request);
-            return response.IsSuccessStatusCode ? (true, null) : (false, HataMetni(response.StatusCode));
+            return response.IsSuccessStatusCode ? (true, null) : (false, LicenseServerRequest.HataMetni(response.StatusCode));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return (false, "Sunucuya ulaşılamadı.");
         }
     }
-
-    private HttpRequestMessage? CreateRequest(HttpMethod method, string path)
-    {
-        var token = _auth.Current?.AccessToken;
-        if (string.IsNullOrWhiteSpace(token))
-            return null;
-
-        var request = new HttpRequestMessage(method, path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return request;
-    }
-
-    private static string HataMetni(HttpStatusCode status) => status switch
-    {
-        HttpStatusCode.Unauthorized => "Oturumunuzun süresi dolmuş. Lütfen yeniden giriş yapın.",
-        HttpStatusCode.Forbidden => "Bu işlem için yetkiniz yok.",
-        _ => $"Sunucu hatası ({(int)status})."
-    };
 }

@@ -6,7 +6,6 @@
  * sign-in form, which is turned into depot keys and saved to the licence account through the
  * credential gateway.
  */
-using System.Text.Json;
 using EczaneOtcFiyat.Api.Configuration;
 
 namespace EczaneOtcFiyat.Api.Desktop;
@@ -19,40 +18,20 @@ public sealed class DesktopSettingsService
     public DesktopSettingsService(IDepotCredentialGateway depots, string? path = null)
     {
         _depots = depots;
-        _path = path ?? Path.Combine(DesktopAppBootstrap.GetAppDataDirectory(), "mobil-kopru.json");
+        _path = JsonDosya.Yol(path, "mobil-kopru.json");
     }
 
     /// <summary>Arayüz masaüstü programının (veya onun yerine geçen ana makinenin) içinde mi çalışıyor.</summary>
     public bool IsDesktopApp { get; set; }
 
     /// <summary>Bu bilgisayar telefon taramalarını yanıtlasın mı (varsayılan: evet).</summary>
-    public bool LoadAllowsMobileRelay()
-    {
-        try
-        {
-            if (File.Exists(_path))
-            {
-                return JsonSerializer.Deserialize<MobilKopruKayit>(File.ReadAllText(_path))?.AllowsMobileRelay ?? true;
-            }
-        }
-        catch
-        {
-            // Ayar okunamazsa varsayılan ile devam et.
-        }
-        return true;
-    }
+    public bool LoadAllowsMobileRelay() =>
+        JsonDosya.Oku<MobilKopruKayit?>(_path, () => null)?.AllowsMobileRelay ?? true;
 
-    public async Task SaveAllowsMobileRelayAsync(bool allows)
+    public Task SaveAllowsMobileRelayAsync(bool allows)
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            await File.WriteAllTextAsync(_path, JsonSerializer.Serialize(new MobilKopruKayit(allows)));
-        }
-        catch
-        {
-            // Köprü ayarının kalıcılığı sessizce geçilir.
-        }
+        JsonDosya.Yaz(_path, new MobilKopruKayit(allows));
+        return Task.CompletedTask;
     }
 
     /// <summary>

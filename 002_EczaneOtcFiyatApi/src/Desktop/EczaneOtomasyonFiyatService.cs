@@ -4,22 +4,18 @@
  * or unreadable value falls back to Tebeos, and each change writes the whole file. Read and write
  * errors are swallowed, so the choice never stops the app.
  */
-using System.Text.Json;
-
 namespace EczaneOtcFiyat.Api.Desktop;
 
 /// <summary>Seçili eczane otomasyonunu uygulama verisinde (otomasyon.json) saklar.</summary>
 public sealed class EczaneOtomasyonFiyatService : IEczaneOtomasyonFiyatService
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-
     private readonly string _path;
     private readonly object _gate = new();
     private EczaneOtomasyonTipi _secili;
 
     public EczaneOtomasyonFiyatService(string? path = null)
     {
-        _path = path ?? Path.Combine(DesktopAppBootstrap.GetAppDataDirectory(), "otomasyon.json");
+        _path = JsonDosya.Yol(path, "otomasyon.json");
         _secili = Load();
     }
 
@@ -52,39 +48,12 @@ public sealed class EczaneOtomasyonFiyatService : IEczaneOtomasyonFiyatService
         Save(tip);
     }
 
-    private EczaneOtomasyonTipi Load()
-    {
-        try
-        {
-            if (File.Exists(_path))
-            {
-                var kayit = JsonSerializer.Deserialize<Kayit>(File.ReadAllText(_path));
-                if (Enum.TryParse<EczaneOtomasyonTipi>(kayit?.Tip, ignoreCase: true, out var tip) && Enum.IsDefined(tip))
-                {
-                    return tip;
-                }
-            }
-        }
-        catch
-        {
-            // Ayar okunamazsa varsayılan ile devam et.
-        }
+    private EczaneOtomasyonTipi Load() =>
+        Enum.TryParse<EczaneOtomasyonTipi>(JsonDosya.Oku<Kayit?>(_path, () => null)?.Tip, ignoreCase: true, out var tip) && Enum.IsDefined(tip)
+            ? tip
+            : EczaneOtomasyonTipi.Tebeos;
 
-        return EczaneOtomasyonTipi.Tebeos;
-    }
-
-    private void Save(EczaneOtomasyonTipi tip)
-    {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(new Kayit { Tip = tip.ToString() }, JsonOptions));
-        }
-        catch
-        {
-            // Otomasyon seçiminin kalıcılığı sessizce geçilir.
-        }
-    }
+    private void Save(EczaneOtomasyonTipi tip) => JsonDosya.Yaz(_path, new Kayit { Tip = tip.ToString() });
 
     private sealed class Kayit
     {

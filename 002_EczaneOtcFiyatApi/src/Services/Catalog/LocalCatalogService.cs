@@ -6,7 +6,6 @@
  * and whenever a session opens. Signed out nothing is fetched, and a failed fetch keeps what is
  * held. Until some snapshot is loaded IsReady is false and the searches answer nothing.
  */
-using System.Net.Http.Headers;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Catalog;
@@ -70,14 +69,12 @@ public sealed class LocalCatalogService : ILocalCatalogService
     /// <summary>Oturum açıksa sunucunun katalog paketini indirip yükler ve saklar.</summary>
     public async Task YenileAsync()
     {
-        var token = _auth.Current?.AccessToken;
-        if (string.IsNullOrWhiteSpace(token))
+        using var request = LicenseServerRequest.Create(_auth, HttpMethod.Get, "api/catalog/snapshot");
+        if (request is null)
             return;
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "api/catalog/snapshot");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             using var response = await _httpFactory.CreateClient("LicenseServer").SendAsync(request);
             if (!response.IsSuccessStatusCode)
                 return;

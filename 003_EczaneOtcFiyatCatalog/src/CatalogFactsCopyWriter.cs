@@ -169,7 +169,7 @@ public static partial class CatalogFactsCopyWriter
         var hay = $"{name} {dosageForm} {package}".ToLowerInvariant();
         if (ContainsAny(hay, "kapsul", "kapsül", "capsule")) return "kapsül";
         if (ContainsAny(hay, "tablet", "çiğnenebilir")) return "tablet";
-        if (ContainsAny(hay, "softgel", "yumuşak jel")) return "softgel";
+        if (ContainsAny(hay, "softgel", "softjel", "yumuşak jel")) return "softgel";
         if (ContainsAny(hay, "surup", "şurup")) return "şurup";
         if (ContainsAny(hay, "damla", "drops")) return "damla";
         if (ContainsAny(hay, "sampuan", "şampuan")) return "şampuan";

@@ -88,7 +88,7 @@ public sealed partial class LocalCatalogIndex
         }
 
         matches.AddRange(secondary);
-        return CatalogSearchRanker.Rank(intent.Raw, matches);
+        return CatalogSearchRanker.Rank(intent.Barcode ?? intent.Raw, matches);
     }
 
     public IReadOnlyList<IncompleteBarcodeMatch> ResolveIncompleteBarcode(string scanned) =>

@@ -109,6 +109,14 @@ public class CatalogPageTests
     }
 
     [Fact]
+    public void Write_knows_the_softjel_spelling_as_a_softgel()
+    {
+        var facts = CatalogFactsCopyWriter.Write("Ocean", "Ocean Omega-3 1200 mg 60 Softjel", "60 softjel", "");
+        Assert.EndsWith("bir softgel ürünüdür.", facts.Description);
+        Assert.Equal("Etiket üzerindeki günlük kullanma tavsiyesine göre alınız.", facts.UsageText);
+    }
+
+    [Fact]
     public void Write_fills_defaults_and_keeps_each_hint_in_its_slot()
     {
         var plain = CatalogFactsCopyWriter.Write("Solgar", "Vitamin C", "60 tablet", "");

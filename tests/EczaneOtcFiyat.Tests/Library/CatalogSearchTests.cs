@@ -171,6 +171,13 @@ public class CatalogSearchTests
     }
 
     [Fact]
+    public void Index_search_ranks_a_datamatrix_scan_by_its_gtin()
+    {
+        var scan = "]d2" + "0108699514010019" + "17270531" + "10LOT42A" + "\u001d" + "21SN98765";
+        Assert.Equal("Parol 500 mg 20 tablet", Assert.Single(Index().Search(scan)).ProductName);
+    }
+
+    [Fact]
     public void Index_search_of_nothing_finds_nothing() => Assert.Empty(Index().Search(" "));
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * Keeps the SignalR connection to the central server's account hub (<LicenseServer:BaseUrl>hubs/account)
  * open while a session is held, with the session's access token, and closes it on sign-out; it
- * follows ILicenseAuthService.StateChanged once Start has run. On every (re)connect it registers
+ * follows ILicenseAuthService.StateChanged once Start has run. A lost connection is retried after
+ * 0, 2, 10 and 30 seconds, then every 30 seconds until it is back or the session ends. On every (re)connect it registers
  * this machine as a desktop worker (name, version, whether it relays phone scans) and raises
  * Connected. The server calls "Changed"(area) when an account area changes ("depots", "all", ...),
  * which is raised as Changed. As the mobile bridge's transport, the server's "MobileScanRequested"
@@ -166,7 +167,7 @@ public sealed class AccountHubClient : IMobileBridgeTransport, IDisposable, IAsy
                 options.AccessTokenProvider = () => Task.FromResult(_auth.Current?.AccessToken);
                 options.HttpMessageHandlerFactory = _ => _handlerFactory.CreateHandler("LicenseServer");
             })
-            .WithAutomaticReconnect()
+            .WithAutomaticReconnect(new KeepRetrying())
             .Build();
         connection.On<string>("Changed", area => Changed?.Invoke(area));
         connection.On<MobilePriceScanCommandDto>("MobileScanRequested", command => MobileScanRequested?.Invoke(command));
@@ -188,4 +189,13 @@ public sealed class AccountHubClient : IMobileBridgeTransport, IDisposable, IAsy
     }
 
     public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
+
+    /// <summary>The default reconnect steps, with the last one repeated for ever.</summary>
+    private sealed class KeepRetrying : IRetryPolicy
+    {
+        private static readonly TimeSpan[] Delays = [TimeSpan.Zero, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)];
+
+        public TimeSpan? NextRetryDelay(RetryContext retryContext) =>
+            Delays[Math.Min(retryContext.PreviousRetryCount, Delays.Length - 1)];
+    }
 }

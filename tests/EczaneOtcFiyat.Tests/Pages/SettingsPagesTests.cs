@@ -58,6 +58,27 @@ public class SettingsPagesTests : BunitContext
     }
 
     [Fact]
+    public void Main_layout_puts_the_chosen_theme_on_the_shell()
+    {
+        using var guard = new ThemeFileGuard();
+        ComponentFactories.AddStub<KaynakSaglikBildirim>();
+        ComponentFactories.AddStub<KurulumSihirbaziHost>();
+        var cut = Render<MainLayout>(p => p.Add(x => x.Body, "<p>sayfa</p>"));
+        var theme = Services.GetRequiredService<AppThemeService>();
+
+        theme.SetMode("light");
+        theme.SetAccent("ocean");
+        cut.WaitForAssertion(() =>
+        {
+            Assert.Contains("theme-light", cut.Find(".app-shell").ClassName);
+            Assert.Contains("--accent: #0EA5E9;", cut.Find(".app-shell").GetAttribute("style"));
+        });
+
+        theme.SetMode("dark");
+        cut.WaitForAssertion(() => Assert.Contains("theme-dark", cut.Find(".app-shell").ClassName));
+    }
+
+    [Fact]
     public void Settings_root_replaces_itself_with_the_first_page_the_user_may_open()
     {
         Render<AyarlarIndex>();

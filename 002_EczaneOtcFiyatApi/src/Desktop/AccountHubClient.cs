@@ -2,12 +2,13 @@
  * Keeps the SignalR connection to the central server's account hub (<LicenseServer:BaseUrl>hubs/account)
  * open while a session is held, with the session's access token, and closes it on sign-out; it
  * follows ILicenseAuthService.StateChanged once Start has run. A lost connection is retried after
- * 0, 2, 10 and 30 seconds, then every 30 seconds until it is back or the session ends. On every (re)connect it registers
- * this machine as a desktop worker (name, version, whether it relays phone scans) and raises
- * Connected. The server calls "Changed"(area) when an account area changes ("depots", "all", ...),
- * which is raised as Changed. As the mobile bridge's transport, the server's "MobileScanRequested"
- * (a paired phone's scan command) is raised as MobileScanRequested, and each price update goes back
- * through "SendMobilePriceUpdate". The connection's HTTP handler is the named LicenseServer client's.
+ * 0, 2, 10 and 30 seconds, then every 30 seconds until it is back or the session ends. On every
+ * (re)connect it registers this machine as a desktop worker (name, version, whether it relays phone
+ * scans) and raises Connected. The server calls "Changed"(area) when an account area changes
+ * ("depots", "all", ...), which is raised as Changed. As the mobile bridge's transport, the server's
+ * "MobileScanRequested" (a paired phone's scan command) is raised as MobileScanRequested, and each
+ * price update goes back through "SendMobilePriceUpdate". The connection's HTTP handler is the named
+ * LicenseServer client's.
  */
 using System.Reflection;
 using EczaneOtcFiyat.Api.Services.Auth;

@@ -377,11 +377,11 @@ public static class SancakManufacturerCatalog
     {
         // Başlık UTF-8 olarak okunabiliyorsa dosyanın tamamı UTF-8 sayılır.
         var utf8 = Encoding.UTF8.GetString(bytes);
-        // Any of these header words decoding correctly is taken as proof of UTF-8; otherwise
-        // Windows-1254 is assumed without further checks.
-        if (utf8.Contains("Barkod", StringComparison.OrdinalIgnoreCase)
+        // Any of these header words decoding correctly, with no byte that UTF-8 cannot read, is
+        // taken as proof of UTF-8; otherwise Windows-1254 is assumed without further checks.
+        if (!utf8.Contains('\uFFFD') && (utf8.Contains("Barkod", StringComparison.OrdinalIgnoreCase)
             || utf8.Contains("Ürün", StringComparison.Ordinal)
-            || utf8.Contains("Urun", StringComparison.OrdinalIgnoreCase))
+            || utf8.Contains("Urun", StringComparison.OrdinalIgnoreCase)))
         {
             return utf8.TrimStart('\uFEFF');
         }

@@ -43,7 +43,7 @@ public static partial class SwalifImageExtractor
                 var content = ldMatch.Groups[1].Value.Trim();
                 try
                 {
-                    var doc = JsonDocument.Parse(content);
+                    using var doc = JsonDocument.Parse(content);
                     if (TryFindProduct(doc.RootElement, out var prod))
                     {
                         var img = SafeString(prod, "image");

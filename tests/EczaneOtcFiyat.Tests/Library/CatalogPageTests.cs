@@ -229,6 +229,8 @@ public class CatalogPageTests
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var bytes = Encoding.GetEncoding(1254).GetBytes("Çörek Şurup;8699514010019");
         Assert.Equal("Çörek Şurup", SancakManufacturerCatalog.ParseCsv(bytes).Single().ProductName);
+        var withHeader = Encoding.GetEncoding(1254).GetBytes("Ürün;Barkod\nÇörek Şurup;8699514010019");
+        Assert.Equal("Çörek Şurup", SancakManufacturerCatalog.ParseCsv(withHeader).Single().ProductName);
     }
 
     [Fact]

@@ -435,6 +435,7 @@ public partial class MainWindow
     {
         // The HWND is gone, so the icon handles sent to it can be released.
         _auth.StateChanged -= OnAuthChanged;
+        _theme.Changed -= OnThemeChanged;
         _windowIconSmall?.Dispose();
         _windowIconLarge?.Dispose();
 

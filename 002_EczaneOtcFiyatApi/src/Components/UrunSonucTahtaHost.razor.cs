@@ -2,7 +2,8 @@
  * Renders a product result board by hand-building the render tree: an optional page bar, a strip
  * of open tabs, and one slot per item with a result panel inside it. The board state lives in the
  * injected board service. Yenile copies page numbers, the active page, the items, the visible
- * order and the tab order into local lists, and it runs again whenever the service raises Changed.
+ * order and the tab order into local lists, and it runs again whenever the service raises Changed
+ * or the parent sets the parameters (a new Sayfa category).
  * Slots for items on other pages, or items shown only as tabs, stay in the tree with a hiding
  * class, so their panels persist. Script drives dragging and the width watch by calling back
  * through a DotNetObjectReference. DisposeAsync unhooks the events, stops the script watchers and
@@ -484,6 +485,9 @@ public class UrunSonucTahtaHost : ComponentBase, IAsyncDisposable
         Tahta.Changed += OnChanged;
         Tevziler.Changed += OnTevziChanged;
     }
+
+    /// <summary>A parent that changes Sayfa gets that category's items and tabs.</summary>
+    protected override void OnParametersSet() => Yenile();
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {

@@ -214,6 +214,12 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         finally
         {
             _gate.Release();
+            // A RequestSync during this pass found the gate busy and its loop quit, so the pending
+            // pass is restarted here.
+            if (Volatile.Read(ref _syncRequested) == 1)
+            {
+                _ = Task.Run(SyncLoopAsync);
+            }
         }
     }
 
@@ -503,7 +509,11 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         }
         finally
         {
-            CompleteReady();
+            // A pass that a sign-out overtook leaves the next account's ready task to its own sync.
+            if (generation == Volatile.Read(ref _generation))
+            {
+                CompleteReady();
+            }
         }
     }
 

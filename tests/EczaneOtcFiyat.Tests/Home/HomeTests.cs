@@ -101,6 +101,16 @@ public sealed class HomeTests : BunitContext, IAsyncLifetime
         _auth.SignIn(FakeLicenseAuth.Owner());
         cut.Find("#barkod-input").Input("vitamini");
         cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".catalog-suggest-item").Count));
+        // A row highlighted under the previous query is not chosen once a newer search starts.
+        cut.Find("#barkod-input").KeyDown(new KeyboardEventArgs { Key = "ArrowDown" });
+        cut.WaitForAssertion(() => cut.Find(".catalog-suggest-item.is-active"));
+        cut.Find("#barkod-input").Input("vitaminix");
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".catalog-suggest-item")));
+        cut.Find("#barkod-input").KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        cut.WaitForAssertion(() => cut.Find(".search-toolbar-alert"));
+        Assert.Empty(Al<UrunSonucTahtaService>().GetItems());
+        cut.Find("#barkod-input").Input("vitamini");
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll(".catalog-suggest-item").Count));
 
         cut.FindAll(".catalog-suggest-item").Single(e => e.TextContent.Contains("D3 Vitamini")).Click();
         cut.WaitForAssertion(() =>
@@ -109,6 +119,21 @@ public sealed class HomeTests : BunitContext, IAsyncLifetime
             Assert.Equal(("8690000001040", AramaKayitKategori.Isim), (kalem.Barkod, kalem.Kategori));
             Assert.NotEmpty(cut.FindAll("#catalog-suggest-list"));
         });
+    }
+
+    [Fact]
+    public void The_board_shows_the_category_its_parent_sets()
+    {
+        var tahta = Al<UrunSonucTahtaService>();
+        tahta.EkleUrun(Barkod, AramaKayitKategori.Barkod, "C Vitamini");
+        tahta.EkleUrun("8690000001040", AramaKayitKategori.Isim, "D3 Vitamini");
+        var cut = Render<UrunSonucTahtaHost>(p => p.Add(h => h.Sayfa, AramaKayitKategori.Barkod));
+        string Kimlik() => Assert.Single(cut.FindAll(".product-board-slot")).GetAttribute("data-board-id")!;
+        Assert.Equal(Assert.Single(tahta.GetItems(AramaKayitKategori.Barkod)).Id, Kimlik());
+
+        cut.Render(p => p.Add(h => h.Sayfa, AramaKayitKategori.Isim));
+
+        Assert.Equal(Assert.Single(tahta.GetItems(AramaKayitKategori.Isim)).Id, Kimlik());
     }
 
     [Theory]

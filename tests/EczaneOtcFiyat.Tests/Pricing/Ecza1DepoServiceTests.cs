@@ -117,4 +117,22 @@ public sealed class Ecza1DepoServiceTests : IAsyncLifetime
         Assert.Equal(beklenen == ScraperErrorKind.RateLimited ? 1 : 2, arama);
         Assert.Equal(beklenen, tekrar.HataTuru);
     }
+
+    [Fact]
+    public async Task A_search_past_the_sources_timeout_is_a_timeout_error()
+    {
+        using var sp = _site.Saglayici("gln", "sifre");
+        var manifest = new ScraperConfigManifestDto();
+        manifest.Sources["Ecza1"] = new ScraperSourceRuleDto { SourceKey = "Ecza1", TimeoutSecondsOverride = 1 };
+        sp.GetRequiredService<ScraperRuntimeConfigStore>().Apply(manifest);
+        _site.Araya = r =>
+        {
+            if (r.RequestUri!.AbsolutePath == "/Product/GetProductList") Thread.Sleep(1500);
+            return null;
+        };
+
+        var hata = await Assert.ThrowsAsync<DepoGeciciHataException>(() => sp.GetRequiredService<Ecza1DepoService>().GetFiyatAsync(Barkod));
+
+        Assert.Equal(ScraperErrorKind.Timeout, hata.HataTuru);
+    }
 }

@@ -725,11 +725,14 @@ public class Home : ComponentBase, IDisposable
 
         // Opening the panel in the searching state replaces old rows with the "searching" line
         // right away. The partial-barcode mode is switched off, so this list behaves as name
-        // results.
+        // results. The old rows and highlight are dropped, so Enter cannot pick a row of the
+        // previous query.
         _eksikBarkodListesi = false;
         _catalogPanelAcik = true;
         _catalogAraniyor = true;
         _catalogHata = null;
+        _catalogSonuclar = Array.Empty<CatalogSearchHitDto>();
+        _catalogIndex = -1;
 
         try
         {

@@ -147,7 +147,9 @@ public partial class Siparislerim : IDisposable
     private static DurumFiltre DurumKategorisi(string? durum)
     {
         // Order matters: text containing both sevk and fatura counts as Sevk. Text matching none
-        // returns Tumu, so it is counted only in the total card.
+        // returns Tumu, so it is counted only in the total card; a row with no status text is read
+        // as empty text.
+        durum ??= string.Empty;
         if (durum.Contains("sevk", StringComparison.OrdinalIgnoreCase))
         {
             return DurumFiltre.Sevk;
@@ -223,7 +225,9 @@ public partial class Siparislerim : IDisposable
     private static string DurumSinifi(string? durum)
     {
         // Cancel and reject texts are checked first, so they stay red whatever else they contain.
-        // Fatura comes before sevk here, so text with both gets the blue class.
+        // Fatura comes before sevk here, so text with both gets the blue class. No status text gets
+        // the grey class.
+        durum ??= string.Empty;
         if (durum.Contains("ptal", StringComparison.OrdinalIgnoreCase)) { return "is-kirmizi"; }
         if (durum.Contains("ret ed", StringComparison.OrdinalIgnoreCase)) { return "is-kirmizi"; }
         if (durum.Contains("fatura", StringComparison.OrdinalIgnoreCase)) { return "is-mavi"; }

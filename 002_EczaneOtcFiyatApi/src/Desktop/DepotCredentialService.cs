@@ -213,13 +213,7 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         }
         finally
         {
-            _gate.Release();
-            // A RequestSync during this pass found the gate busy and its loop quit, so the pending
-            // pass is restarted here.
-            if (Volatile.Read(ref _syncRequested) == 1)
-            {
-                _ = Task.Run(SyncLoopAsync);
-            }
+            ReleaseGate();
         }
     }
 
@@ -327,13 +321,7 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         }
         finally
         {
-            _gate.Release();
-            // A RequestSync during the save found the gate busy and its loop quit, so the pending
-            // pass is restarted here.
-            if (Volatile.Read(ref _syncRequested) == 1)
-            {
-                _ = Task.Run(SyncLoopAsync);
-            }
+            ReleaseGate();
         }
     }
 
@@ -425,10 +413,18 @@ public sealed class DepotCredentialService : IDepotCredentialGateway, IDisposabl
         }
         finally
         {
-            _gate.Release();
+            ReleaseGate();
         }
-        // This covers a request set after the final while check but before Release, whose own task
-        // may have found the gate busy and quit.
+    }
+
+    /// <summary>
+    /// Every holder of the gate releases it here. A RequestSync while the gate was held found it
+    /// busy and its loop quit (also one set after the loop's final while check), so the pending
+    /// pass is restarted.
+    /// </summary>
+    private void ReleaseGate()
+    {
+        _gate.Release();
         if (Volatile.Read(ref _syncRequested) == 1)
         {
             _ = Task.Run(SyncLoopAsync);

@@ -479,14 +479,15 @@ public class UrunSonucTahtaHost : ComponentBase, IAsyncDisposable
     {
         // Created before the first render so OnAfterRenderAsync can pass it to script.
         _jsRef = DotNetObjectReference.Create(this);
-        // Fills the local lists before the first render, then subscribes so later service changes
-        // refresh them.
-        Yenile();
+        // OnParametersSet, which follows, fills the local lists before the first render; later
+        // service changes refresh them.
         Tahta.Changed += OnChanged;
         Tevziler.Changed += OnTevziChanged;
     }
 
-    /// <summary>A parent that changes Sayfa gets that category's items and tabs.</summary>
+    /// <summary>
+    /// Reads the lists for the first parameters, and again for a parent that changes Sayfa.
+    /// </summary>
     protected override void OnParametersSet() => Yenile();
 
     protected override async Task OnAfterRenderAsync(bool firstRender)

@@ -58,7 +58,7 @@ public static partial class BillingProfilePolicy
 
         // Keeps only digits, so separators are ignored: "123-456 7890" gives 10 digits and passes,
         // while a null tax number gives 0 and fails.
-        var digits = new string((taxNumber ?? string.Empty).Where(char.IsDigit).ToArray());
+        var digits = new string((taxNumber ?? string.Empty).Where(char.IsAsciiDigit).ToArray());
         if (digits.Length is not (10 or 11))
             return "Vergi numarası 10 veya 11 haneli olmalıdır.";
 

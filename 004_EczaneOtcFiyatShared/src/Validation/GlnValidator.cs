@@ -23,6 +23,6 @@ public static partial class GlnValidator
             return false;
         }
 
-        return value.All(char.IsDigit);
+        return value.All(char.IsAsciiDigit);
     }
 }

@@ -27,7 +27,7 @@ public static partial class TurkishIdValidator
             return false;
         }
 
-        if (!value.All(char.IsDigit))
+        if (!value.All(char.IsAsciiDigit))
         {
             return false;
         }

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -23,12 +22,7 @@ using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Shared.Accounts;
 using Microsoft.AspNetCore.Components.WebView.Wpf;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Win32;
 using Color = System.Windows.Media.Color;
-using Application = System.Windows.Application;
-using Image = System.Windows.Controls.Image;
 
 namespace EczaneOtcFiyat.Desktop;
 
@@ -220,9 +214,9 @@ public partial class MainWindow
             LicenseDivider.Fill = new SolidColorBrush(ParseColor("#CBD5E1"));
             RemainingDaysButton.Foreground = new SolidColorBrush(ParseColor("#047857"));
             var captionForeground = new SolidColorBrush(ParseColor("#334155"));
-            MinimizeBtn.Foreground = captionForeground;
+            MinimizeButton.Foreground = captionForeground;
             MaximizeButton.Foreground = captionForeground;
-            CloseBtn.Foreground = captionForeground;
+            CloseButton.Foreground = captionForeground;
             return;
         }
 
@@ -239,9 +233,9 @@ public partial class MainWindow
         LicenseDivider.Fill = new SolidColorBrush(ParseColor("#334155"));
         RemainingDaysButton.Foreground = new SolidColorBrush(ParseColor("#34D399"));
         var darkCaptionForeground = new SolidColorBrush(ParseColor("#94A3B8"));
-        MinimizeBtn.Foreground = darkCaptionForeground;
+        MinimizeButton.Foreground = darkCaptionForeground;
         MaximizeButton.Foreground = darkCaptionForeground;
-        CloseBtn.Foreground = darkCaptionForeground;
+        CloseButton.Foreground = darkCaptionForeground;
     }
 
     /// <summary>
@@ -618,12 +612,12 @@ public partial class MainWindow
         try
         {
             // Başlık ızgarası henüz ölçülmediyse pencere genişliği kullanılır.
-            var donusumGenisligi = TitleBarGrid.ActualWidth > 0
+            var baslikGenisligi = TitleBarGrid.ActualWidth > 0
                 ? TitleBarGrid.ActualWidth
                 : ActualWidth;
             // Always gets a positive width once the grid is measured. The finally block clears the
             // flag even if Uygula throws, so later passes still run.
-            _baslikYerlesimi.Uygula(donusumGenisligi);
+            _baslikYerlesimi.Uygula(baslikGenisligi);
         }
         finally
         {
@@ -690,7 +684,7 @@ public partial class MainWindow
     {
         foreach (var relative in relativePaths)
         {
-            var path = System.IO.Path.Combine(AppContext.BaseDirectory, relative);
+            var path = Path.Combine(AppContext.BaseDirectory, relative);
             if (!File.Exists(path))
                 continue;
 

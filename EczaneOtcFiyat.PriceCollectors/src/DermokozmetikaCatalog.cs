@@ -70,7 +70,7 @@ public static partial class DermokozmetikaCatalog
     public static IReadOnlyList<string> DiscoverProductUrls(string listingContent, string listingUrl) =>
         CollectorParserHelpers.ResolveLinks(
                 ProductTitleLinkRegex().Matches(listingContent)
-                    .Cast<System.Text.RegularExpressions.Match>()
+                    .Cast<Match>()
                     .Select(match => FirstNonEmpty(match.Groups["url"].Value, match.Groups["urlAlt"].Value))
                     .Where(value => !string.IsNullOrWhiteSpace(value)),
                 listingUrl)
@@ -223,36 +223,36 @@ public static partial class DermokozmetikaCatalog
     /// </summary>
     private static string FirstNonEmpty(string first, string second) => first.Length > 0 ? first : second;
 
-    [System.Text.RegularExpressions.GeneratedRegex("id\\s*=\\s*[\"']product-title-\\d+[\"'][^>]*href\\s*=\\s*[\"'](?<url>[^\"']+)[\"']|href\\s*=\\s*[\"'](?<urlAlt>[^\"']+)[\"'][^>]*id\\s*=\\s*[\"']product-title-\\d+[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex ProductTitleLinkRegex();
+    [GeneratedRegex("id\\s*=\\s*[\"']product-title-\\d+[\"'][^>]*href\\s*=\\s*[\"'](?<url>[^\"']+)[\"']|href\\s*=\\s*[\"'](?<urlAlt>[^\"']+)[\"'][^>]*id\\s*=\\s*[\"']product-title-\\d+[\"']", RegexOptions.IgnoreCase)]
+    private static partial Regex ProductTitleLinkRegex();
 
     /// <summary>
     /// The second alternative covers markup where the digits are not directly followed by a closing
     /// span tag.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("id\\s*=\\s*[\"']barkod-degeri[\"'][^>]*>(?<v>\\d{8,14})</span>|id\\s*=\\s*[\"']barkod-degeri[\"'][^>]*>(?<v>\\d{8,14})", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex BarcodeSpanRegex();
+    [GeneratedRegex("id\\s*=\\s*[\"']barkod-degeri[\"'][^>]*>(?<v>\\d{8,14})</span>|id\\s*=\\s*[\"']barkod-degeri[\"'][^>]*>(?<v>\\d{8,14})", RegexOptions.IgnoreCase)]
+    private static partial Regex BarcodeSpanRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex("[\"']gtin13[\"']\\s*:\\s*[\"'](\\d{8,14})[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex JsonLdGtinRegex();
+    [GeneratedRegex("[\"']gtin13[\"']\\s*:\\s*[\"'](\\d{8,14})[\"']", RegexOptions.IgnoreCase)]
+    private static partial Regex JsonLdGtinRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex("[\"']sku[\"']\\s*:\\s*[\"']([^\"']+)[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex JsonLdSkuRegex();
+    [GeneratedRegex("[\"']sku[\"']\\s*:\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase)]
+    private static partial Regex JsonLdSkuRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex("[\"']brand[\"']\\s*:\\s*\\{\\s*[\"']@type[\"']\\s*:\\s*[\"']Brand[\"']\\s*,\\s*[\"']name[\"']\\s*:\\s*[\"']([^\"']+)[\"']", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex JsonLdBrandRegex();
+    [GeneratedRegex("[\"']brand[\"']\\s*:\\s*\\{\\s*[\"']@type[\"']\\s*:\\s*[\"']Brand[\"']\\s*,\\s*[\"']name[\"']\\s*:\\s*[\"']([^\"']+)[\"']", RegexOptions.IgnoreCase)]
+    private static partial Regex JsonLdBrandRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex("class\\s*=\\s*[\"']kopyalanacak-deger[\"'][^>]*>([^<]+)</span>", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex ProductCodeSpanRegex();
+    [GeneratedRegex("class\\s*=\\s*[\"']kopyalanacak-deger[\"'][^>]*>([^<]+)</span>", RegexOptions.IgnoreCase)]
+    private static partial Regex ProductCodeSpanRegex();
 
     /// <summary>
     /// Codes are limited to letters, digits and hyphens, so the match stops at the first other
     /// character.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("Ürün\\s*Kodu\\s*:\\s*([A-Za-z0-9\\-]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex ProductCodeLabelRegex();
+    [GeneratedRegex("Ürün\\s*Kodu\\s*:\\s*([A-Za-z0-9\\-]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex ProductCodeLabelRegex();
 
     /// <summary>Matches a trailing " - Avene ...", " - Solgar ..." or " - Yetkili Satıcı ..." title decoration.</summary>
-    [System.Text.RegularExpressions.GeneratedRegex("\\s+-\\s+(?:Avene|Solgar|Yetkili\\s+Satıcı).*$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex TitleSuffixRegex();
+    [GeneratedRegex("\\s+-\\s+(?:Avene|Solgar|Yetkili\\s+Satıcı).*$", RegexOptions.IgnoreCase)]
+    private static partial Regex TitleSuffixRegex();
 }

@@ -84,8 +84,7 @@ public static partial class ImuneksOfficialCatalog
 
     public static string? NormalizeBarcode(string? barcode)
     {
-        // Non-digits are dropped, so "8680 1760 12345" normalizes to "868017601234 5" without
-        // spaces.
+        // Non-digits are dropped, so "8680 1760 12345" normalizes to "8680176012345".
         var digits = new string((barcode ?? string.Empty).Where(char.IsDigit).ToArray());
         // Only 8, 12, 13 or 14 digits pass; 9–11 digits, and anything over 14, return null.
         return digits.Length is 8 or (>= 12 and <= 14) ? digits : null;
@@ -339,11 +338,6 @@ public static partial class ImuneksOfficialCatalog
 
         if (chosen == null && priceEntries.Count == 1)
             chosen = priceEntries[0];
-
-        // Reached when the barcode carries no size and several prices exist, so no single price
-        // can be attributed.
-        if (chosen == null && string.IsNullOrWhiteSpace(barcodeSizeKey))
-            return false;
 
         if (chosen == null)
             return false;

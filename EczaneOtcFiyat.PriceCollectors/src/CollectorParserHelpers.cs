@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 
@@ -96,7 +93,7 @@ internal static partial class CollectorParserHelpers
     public static string? GetFirstPackage(string text)
     {
         var match = PackageRegex().Match(text);
-        return match?.Success == true ? match.Value.Trim() : null;
+        return match.Success ? match.Value.Trim() : null;
     }
 
     public static bool TryParsePrice(string raw, out decimal amount)

@@ -14,8 +14,6 @@ using EczaneOtcFiyat.Api.Models;
 using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Shared.Auth;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
 namespace EczaneOtcFiyat.Api.Desktop;

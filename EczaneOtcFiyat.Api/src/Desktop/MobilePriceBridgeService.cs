@@ -10,7 +10,6 @@
 using System.Collections.Concurrent;
 using EczaneOtcFiyat.Api.Desktop.FiyatKoprusu;
 using EczaneOtcFiyat.Api.Models;
-using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Shared.Mobile;

@@ -2,9 +2,6 @@
  * Implements IDesktopQuickAccessService with no behaviour: event subscriptions are discarded, the
  * overlay always reads as closed, and every call returns at once.
  */
-using System;
-using EczaneOtcFiyat.Api.Desktop;
-
 namespace EczaneOtcFiyat.Api.Desktop;
 
 /// <summary>

@@ -7,7 +7,6 @@
  * YenilemeAraligi while someone is signed in; signing out or another account drops what is held.
  * Changed is raised outside the lock after each change.
  */
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;

@@ -188,8 +188,7 @@ public sealed class MobilePriceBridgeService : IDisposable
             // timeout ve basit hata mesajı ile iletim kesilir. Önbellekli okuyucular bu
             // adımdan etkilenmez (önbellek kısmı dışarıda); yalnız önbellekte yoksa kuyruğa
             // katılırlar.
-            var waited = await _concurrencyGate.WaitAsync(TimeSpan.FromSeconds(5), outerToken);
-            acquired = waited;
+            acquired = await _concurrencyGate.WaitAsync(TimeSpan.FromSeconds(5), outerToken);
             if (!acquired)
             {
                 await _transport.SendMobilePriceUpdateAsync(new MobilePriceUpdateDto
@@ -221,7 +220,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
             // A snapshot is sent only for a non-blank name or a positive price. A zero price
             // counts as missing.
-            if (!string.IsNullOrWhiteSpace(bestName) || (botanikSatisFiyatiSnapshot is { } bfFirst && bfFirst > 0))
+            if (!string.IsNullOrWhiteSpace(bestName) || botanikSatisFiyatiSnapshot is > 0)
             {
                 await _transport.SendMobilePriceUpdateAsync(new MobilePriceUpdateDto
                 {
@@ -339,7 +338,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
             // A result is cached only if it has a source item or a positive Botanik price. An
             // empty scan therefore does not block retries for five minutes.
-            if (finalItems.Count > 0 || (botanikSatisFiyatiSnapshot is { } bfSnap && bfSnap > 0))
+            if (finalItems.Count > 0 || botanikSatisFiyatiSnapshot is > 0)
             {
                 _cache[barkod] = new CachedScan
                 {

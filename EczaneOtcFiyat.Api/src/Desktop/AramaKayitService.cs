@@ -33,7 +33,7 @@ public sealed class AramaKayitService
 
     /// <summary>
     /// Bir depo taramasını geçmişe yazar. <paramref name="sorgu"/>, isim aramasında yazılan metindir;
-    /// ürün adı yoksa ad yerine o, o da yoksa barkod yazılır.
+    /// ürün adı yoksa satırın önceki adı, o da yoksa bu metin, o da yoksa barkod yazılır.
     /// </summary>
     public Task KaydetDepoAsync(KonsolideFiyatSonuc sonuc, Dictionary<FiyatKaynak, DepoSorguDurumu> durumlar,
         string? sorgu, AramaKayitKategori kategori)

@@ -8,6 +8,7 @@
  * subscribe, and Dispose unsubscribes and cancels running scans through a shared token.
  */
 using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
 using EczaneOtcFiyat.Api.Desktop.FiyatKoprusu;
 using EczaneOtcFiyat.Api.Models;
 using EczaneOtcFiyat.Api.Services.Common;
@@ -155,7 +156,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
         // ForceRefresh only bypasses the read. The fresh result still overwrites the entry at the
         // end.
-        if (!command.ForceRefresh && TryGetFreshCache(barkod, out var cached) && cached is not null)
+        if (!command.ForceRefresh && TryGetFreshCache(barkod, out var cached))
         {
             // A cache hit is answered in a single message marked both snapshot and completed, with
             // both counts equal to the cached source count. It never waits on the semaphore.
@@ -451,7 +452,7 @@ public sealed class MobilePriceBridgeService : IDisposable
         }
     }
 
-    private bool TryGetFreshCache(string barkod, out CachedScan? cached)
+    private bool TryGetFreshCache(string barkod, [NotNullWhen(true)] out CachedScan? cached)
     {
         // An entry exactly CacheLifetime old still counts as fresh because the comparison is <=.
         if (_cache.TryGetValue(barkod, out var entry) && DateTimeOffset.UtcNow - entry.CompletedAtUtc <= CacheLifetime)

@@ -8,9 +8,9 @@
  * subscribe, and Dispose unsubscribes and cancels running scans through a shared token.
  */
 using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
 using EczaneOtcFiyat.Api.Desktop.FiyatKoprusu;
 using EczaneOtcFiyat.Api.Models;
-using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Shared.Mobile;
@@ -156,7 +156,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
         // ForceRefresh only bypasses the read. The fresh result still overwrites the entry at the
         // end.
-        if (!command.ForceRefresh && TryGetFreshCache(barkod, out var cached) && cached is not null)
+        if (!command.ForceRefresh && TryGetFreshCache(barkod, out var cached))
         {
             // A cache hit is answered in a single message marked both snapshot and completed, with
             // both counts equal to the cached source count. It never waits on the semaphore.
@@ -189,8 +189,7 @@ public sealed class MobilePriceBridgeService : IDisposable
             // timeout ve basit hata mesajı ile iletim kesilir. Önbellekli okuyucular bu
             // adımdan etkilenmez (önbellek kısmı dışarıda); yalnız önbellekte yoksa kuyruğa
             // katılırlar.
-            var waited = await _concurrencyGate.WaitAsync(TimeSpan.FromSeconds(5), outerToken);
-            acquired = waited;
+            acquired = await _concurrencyGate.WaitAsync(TimeSpan.FromSeconds(5), outerToken);
             if (!acquired)
             {
                 await _transport.SendMobilePriceUpdateAsync(new MobilePriceUpdateDto
@@ -222,7 +221,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
             // A snapshot is sent only for a non-blank name or a positive price. A zero price
             // counts as missing.
-            if (!string.IsNullOrWhiteSpace(bestName) || (botanikSatisFiyatiSnapshot is { } bfFirst && bfFirst > 0))
+            if (!string.IsNullOrWhiteSpace(bestName) || botanikSatisFiyatiSnapshot is > 0)
             {
                 await _transport.SendMobilePriceUpdateAsync(new MobilePriceUpdateDto
                 {
@@ -340,7 +339,7 @@ public sealed class MobilePriceBridgeService : IDisposable
 
             // A result is cached only if it has a source item or a positive Botanik price. An
             // empty scan therefore does not block retries for five minutes.
-            if (finalItems.Count > 0 || (botanikSatisFiyatiSnapshot is { } bfSnap && bfSnap > 0))
+            if (finalItems.Count > 0 || botanikSatisFiyatiSnapshot is > 0)
             {
                 _cache[barkod] = new CachedScan
                 {
@@ -453,7 +452,7 @@ public sealed class MobilePriceBridgeService : IDisposable
         }
     }
 
-    private bool TryGetFreshCache(string barkod, out CachedScan? cached)
+    private bool TryGetFreshCache(string barkod, [NotNullWhen(true)] out CachedScan? cached)
     {
         // An entry exactly CacheLifetime old still counts as fresh because the comparison is <=.
         if (_cache.TryGetValue(barkod, out var entry) && DateTimeOffset.UtcNow - entry.CompletedAtUtc <= CacheLifetime)

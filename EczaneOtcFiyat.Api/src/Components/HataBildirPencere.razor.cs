@@ -6,8 +6,6 @@
  * non-blank note, passes it to the catalog client and shows the returned result. Dispose detaches
  * the handler.
  */
-using System;
-using System.Threading.Tasks;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Shared.Catalog;

@@ -5,9 +5,7 @@
  * Dispose detaches all four handlers. The static helpers map announcement severity and source
  * status to the CSS classes and Turkish labels used by the markup.
  */
-using System;
 using System.Globalization;
-using System.Threading.Tasks;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Shared.ScraperHealth;

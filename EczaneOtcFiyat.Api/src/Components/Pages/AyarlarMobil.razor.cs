@@ -11,7 +11,6 @@ using EczaneOtcFiyat.Api.Services.Auth;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Shared.Mobile;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 
 namespace EczaneOtcFiyat.Api.Components.Pages;
 

@@ -6,12 +6,8 @@
  * category by substring matching for both counting and filtering. Repeat orders are counted
  * against the full, unfiltered list.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Models;
 using Microsoft.AspNetCore.Components;

@@ -22,7 +22,6 @@ public partial class Siparislerim : IDisposable
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
     [Inject] private SiparisSyncService SiparisSync { get; set; } = default!;
-    [Inject] private NavigationManager Navigation { get; set; } = default!;
 
     /// <summary>
     /// Replaced whole on each Changed event; while it is empty, the markup shows the loading, error

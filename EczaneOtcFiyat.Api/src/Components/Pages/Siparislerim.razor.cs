@@ -58,17 +58,17 @@ public partial class Siparislerim : IDisposable
         }
     }
 
-    /// <summary>Sırasız-kelime araması: her kelime ürün adında geçmeli (sıra gözetmez).
+    /// <summary>Sırasız-kelime araması: her kelime alanda (ürün adı, şube veya sipariş no) geçmeli (sıra gözetmez).
     /// Türkçe karakterler ve büyük/küçük harf nötrlenir.</summary>
-    internal static bool AramaUyar(string urunAdi, string sorgu)
+    internal static bool AramaUyar(string alan, string sorgu)
     {
         // Both sides go through AramaMetni, so a query of only punctuation yields no words and
         // matches everything. Example: "Parol 500" becomes parol and 500, and "PAROL 500 MG
         // TABLET" normalises to text containing both, so it matches in any word order.
         var kelimeler = AramaMetni(sorgu).Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (kelimeler.Length == 0) { return true; }
-        var ad = AramaMetni(urunAdi);
-        return kelimeler.All(k => ad.Contains(k, StringComparison.Ordinal));
+        var alanMetni = AramaMetni(alan);
+        return kelimeler.All(k => alanMetni.Contains(k, StringComparison.Ordinal));
     }
 
     /// <summary>Arama için normalizasyon: İ/ı → i, Ş → s vb., harf ve rakam dışı karakterler boşluğa sadeleşir.</summary>

@@ -973,11 +973,11 @@ public class Home : ComponentBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(hit.Barcode) || !CatalogSearchCoordinator.CanStartLiveScan(hit.BarcodeStatus))
         {
-            var sorunYok = string.IsNullOrWhiteSpace(hit.Barcode);
-            _hataMesaji = sorunYok
+            var barkodYok = string.IsNullOrWhiteSpace(hit.Barcode);
+            _hataMesaji = barkodYok
                 ? "Bu ürünün barkodu katalogda yok."
                 : "Bu ürünün barkodu çakışmalı veya reddedilmiş. Depo taraması yapılmadı.";
-            _barkodsuzUrun = sorunYok ? hit : null;
+            _barkodsuzUrun = barkodYok ? hit : null;
             return;
         }
 

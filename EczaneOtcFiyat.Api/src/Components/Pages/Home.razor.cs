@@ -954,7 +954,7 @@ public class Home : ComponentBase, IDisposable
             return null;
 
         var digits = IncompleteBarcodeResolver.Digits(barkod);
-        if (digits.Length < 8)
+        if (digits.Length < IncompleteBarcodeResolver.MinLength)
             return null;
 
         var kayit = YerelKatalog.Search(barkod)

@@ -895,7 +895,7 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private async Task BarkoduSorgudanBulAsync()
     {
-        var sorgu = (_sorgu ?? string.Empty).Trim();
+        var sorgu = _sorgu.Trim();
         if (string.IsNullOrWhiteSpace(sorgu))
             sorgu = _barkodSorgusu?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(sorgu) || _barkodAraniyor) return;

@@ -109,14 +109,13 @@ public class KurulumSihirbaziHost : ComponentBase, IDisposable
     /// their output in OpenRegion, so each helper can restart its own numbering at 0 without
     /// clashing with the caller.
     /// </summary>
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder b)
     {
         if (!_acik)
         {
             return;
         }
 
-        var b = __builder;
         b.OpenElement(0, "div");
         b.AddAttribute(1, "class", "ff-wizard-backdrop");
         b.AddAttribute(2, "role", "dialog");

@@ -586,9 +586,7 @@ public class KurulumSihirbaziHost : ComponentBase, IDisposable
             return;
         }
 
-        var doluDepotVar = DepotSync.HasAnyConfiguredDepot();
-
-        if (doluDepotVar)
+        if (DepotSync.HasAnyConfiguredDepot())
         {
             _acik = false;
             return;

@@ -895,7 +895,7 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private async Task BarkoduSorgudanBulAsync()
     {
-        var sorgu = (_sorgu ?? string.Empty).Trim();
+        var sorgu = _sorgu.Trim();
         if (string.IsNullOrWhiteSpace(sorgu))
             sorgu = _barkodSorgusu?.Trim() ?? string.Empty;
         if (string.IsNullOrWhiteSpace(sorgu) || _barkodAraniyor) return;
@@ -954,7 +954,7 @@ public class Home : ComponentBase, IDisposable
             return null;
 
         var digits = IncompleteBarcodeResolver.Digits(barkod);
-        if (digits.Length < 8)
+        if (digits.Length < IncompleteBarcodeResolver.MinLength)
             return null;
 
         var kayit = YerelKatalog.Search(barkod)
@@ -973,11 +973,11 @@ public class Home : ComponentBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(hit.Barcode) || !CatalogSearchCoordinator.CanStartLiveScan(hit.BarcodeStatus))
         {
-            var sorunYok = string.IsNullOrWhiteSpace(hit.Barcode);
-            _hataMesaji = sorunYok
+            var barkodYok = string.IsNullOrWhiteSpace(hit.Barcode);
+            _hataMesaji = barkodYok
                 ? "Bu ürünün barkodu katalogda yok."
                 : "Bu ürünün barkodu çakışmalı veya reddedilmiş. Depo taraması yapılmadı.";
-            _barkodsuzUrun = sorunYok ? hit : null;
+            _barkodsuzUrun = barkodYok ? hit : null;
             return;
         }
 

@@ -6,12 +6,8 @@
  * category by substring matching for both counting and filtering. Repeat orders are counted
  * against the full, unfiltered list.
  */
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using EczaneOtcFiyat.Api.Desktop;
 using EczaneOtcFiyat.Api.Models;
 using Microsoft.AspNetCore.Components;
@@ -26,7 +22,6 @@ public partial class Siparislerim : IDisposable
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
     [Inject] private SiparisSyncService SiparisSync { get; set; } = default!;
-    [Inject] private NavigationManager Navigation { get; set; } = default!;
 
     /// <summary>
     /// Replaced whole on each Changed event; while it is empty, the markup shows the loading, error
@@ -63,17 +58,17 @@ public partial class Siparislerim : IDisposable
         }
     }
 
-    /// <summary>Sırasız-kelime araması: her kelime ürün adında geçmeli (sıra gözetmez).
+    /// <summary>Sırasız-kelime araması: her kelime alanda (ürün adı, şube veya sipariş no) geçmeli (sıra gözetmez).
     /// Türkçe karakterler ve büyük/küçük harf nötrlenir.</summary>
-    internal static bool AramaUyar(string urunAdi, string sorgu)
+    internal static bool AramaUyar(string alan, string sorgu)
     {
         // Both sides go through AramaMetni, so a query of only punctuation yields no words and
         // matches everything. Example: "Parol 500" becomes parol and 500, and "PAROL 500 MG
         // TABLET" normalises to text containing both, so it matches in any word order.
         var kelimeler = AramaMetni(sorgu).Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (kelimeler.Length == 0) { return true; }
-        var ad = AramaMetni(urunAdi);
-        return kelimeler.All(k => ad.Contains(k, StringComparison.Ordinal));
+        var alanMetni = AramaMetni(alan);
+        return kelimeler.All(k => alanMetni.Contains(k, StringComparison.Ordinal));
     }
 
     /// <summary>Arama için normalizasyon: İ/ı → i, Ş → s vb., harf ve rakam dışı karakterler boşluğa sadeleşir.</summary>

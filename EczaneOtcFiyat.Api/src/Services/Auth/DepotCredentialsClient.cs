@@ -6,6 +6,7 @@
  * ErrorStatusCode is 0 on success and the HTTP status otherwise; the Status, Error and Items that
  * DepotCredentialService reads are derived from those (404/405: a server without depot support).
  */
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -59,7 +60,7 @@ public sealed class DepotCredentialsClient
 
         // A 204 counts as success with no depot data and is checked before reading, because JSON
         // parsing of an empty body would throw.
-        if (response.StatusCode == System.Net.HttpStatusCode.NoContent)
+        if (response.StatusCode == HttpStatusCode.NoContent)
         {
             return new DepotFetchResult(Ok: true, DualFeatureUnlocked: false, Grup: null, ErrorStatusCode: 0);
         }
@@ -88,7 +89,7 @@ public sealed class DepotCredentialsClient
         using var response = await _httpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
         // 422, 409 ve 500 yanıtları gövdeyle döner; sonuç bu gövdeden okunur.
-        if (!response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.UnprocessableEntity && response.StatusCode != System.Net.HttpStatusCode.Conflict && response.StatusCode != System.Net.HttpStatusCode.InternalServerError)
+        if (!response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.UnprocessableEntity && response.StatusCode != HttpStatusCode.Conflict && response.StatusCode != HttpStatusCode.InternalServerError)
         {
             return new DepotSaveOutcome(Ok: false, Result: null, DualFeatureUnlocked: false, ErrorStatusCode: (int)response.StatusCode);
         }

@@ -7,6 +7,7 @@
  * PazaryeriIlanYardimcisi. GorselBarkodu works on its own and takes a barcode from an image URL.
  */
 using System.Globalization;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using EczaneOtcFiyat.Api.Models;
 
@@ -32,7 +33,7 @@ internal static class CapsuleParser
     /// Entries with a blank slug or no id are skipped. A missing name becomes empty and a missing
     /// products_count becomes 0.
     /// </summary>
-    public static IReadOnlyList<CapsuleAday> Adaylar(System.Text.Json.JsonElement kok)
+    public static IReadOnlyList<CapsuleAday> Adaylar(JsonElement kok)
     {
         var sonuc = new List<CapsuleAday>();
         foreach (var p in PazaryeriJson.Dizi(PazaryeriJson.Yol(kok, "data", "products")))
@@ -62,7 +63,7 @@ internal static class CapsuleParser
         return m.Success ? m.Groups[1].Value : null;
     }
 
-    public static CapsuleUrun? Urun(System.Text.Json.JsonElement kok)
+    public static CapsuleUrun? Urun(JsonElement kok)
     {
         var p = PazaryeriJson.Yol(kok, "data", "product");
         var slug = PazaryeriJson.Metin(PazaryeriJson.Al(p, "slug"));
@@ -84,7 +85,7 @@ internal static class CapsuleParser
     /// Kalem detayındaki ilanlar ve sonraki sayfanın olup olmadığı.
     /// </summary>
     public static (IReadOnlyList<PazaryeriIlanOzeti> Ilanlar, bool DahaFazlaVarMi) Ilanlar(
-        System.Text.Json.JsonElement kok)
+        JsonElement kok)
     {
         var ilanlar = new List<PazaryeriIlanOzeti>();
         foreach (var l in PazaryeriJson.Dizi(PazaryeriJson.Yol(kok, "data", "listings")))
@@ -105,7 +106,7 @@ internal static class CapsuleParser
     /// Capsule listing kaydı → vitrin ilanı. Stok için effective_stock yoksa stock okunur;
     /// stoku sıfır veya altında olan ilan atlanır.
     /// </summary>
-    public static PazaryeriIlanOzeti? IlanEslestir(System.Text.Json.JsonElement l)
+    public static PazaryeriIlanOzeti? IlanEslestir(JsonElement l)
     {
         var seller = PazaryeriJson.Al(l, "seller");
         var ham = PazaryeriJson.Metin(PazaryeriJson.Al(seller, "name"));
@@ -159,7 +160,7 @@ internal static class CapsuleParser
         };
     }
 
-    private static string? KampanyaMetni(System.Text.Json.JsonElement kampanya)
+    private static string? KampanyaMetni(JsonElement kampanya)
     {
         // A missing campaign object, or a null or non-positive discount_value, produces no note.
         if (!PazaryeriJson.Var(kampanya)) return null;

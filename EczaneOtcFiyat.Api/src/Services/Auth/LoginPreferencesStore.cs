@@ -20,21 +20,21 @@ public sealed record LoginPreferences(
     bool RememberEmail = true,
     IReadOnlyList<string>? Emails = null)
 {
-    /// <summary>Dolaptaki e-posta kayıtları (§54).</summary>
+    /// <summary>Dolaptaki e-posta kayıtları.</summary>
     public IReadOnlyList<string> Emails { get; init; } = Emails ?? Array.Empty<string>();
 }
 
 /// <summary>
 /// Giriş ekranının açılışta hatırladıkları (AppData/.../giris-tercihi.json):
-/// son kullanılan hesap türü ve (açıksa) her iki hesap türünün eczane kodu.
+/// son kullanılan hesap türü ve (açıksa) son kullanılan eczane kodları ile e-postalar.
 /// Dosya okunamazsa varsayılana düşer — giriş akışı hiçbir zaman takılmaz.
 /// </summary>
 public sealed class LoginPreferencesStore
 {
-    /// <summary>Dolapta en çok kaç eczane kodu tutulur (§50: liste + arama).</summary>
+    /// <summary>Dolapta en çok kaç eczane kodu tutulur (liste + arama).</summary>
     public const int EnFazlaKod = 5;
 
-    /// <summary>Dolapta en çok kaç e-posta tutulur (§54).</summary>
+    /// <summary>Dolapta en çok kaç e-posta tutulur.</summary>
     public const int EnFazlaEposta = 5;
 
     /// <summary>
@@ -70,8 +70,8 @@ public sealed class LoginPreferencesStore
     }
 
     /// <summary>
-    /// Hesap türünü kaydeder; eczane kodunu da yalnız "beni hatırla" açıkken saklar
-    /// (onay — §50). Dolapta en fazla <see cref="EnFazlaKod"/> kod tutulur: son kullanılan
+    /// Hesap türünü kaydeder; eczane kodunu da yalnız "beni hatırla" açıkken saklar.
+    /// Dolapta en fazla <see cref="EnFazlaKod"/> kod tutulur: son kullanılan
     /// listede çıkar, yalnız unutulanlar aramayla bulunur. Dahilî (ticari) geçiş / "beni
     /// hatırla"ya bakmadan son tercihi de hatırlayıp öne alır.
     /// </summary>
@@ -105,7 +105,7 @@ public sealed class LoginPreferencesStore
         }
     }
 
-    /// <summary>E-postayı dolaba başa alarak kaydeder; "bunu hatırla" kapalıysa dolap silinir (§54).</summary>
+    /// <summary>E-postayı dolaba başa alarak kaydeder; "bunu hatırla" kapalıysa dolap silinir.</summary>
     public void SaveEmail(string? email, bool rememberEmail)
     {
         lock (_kilit)
@@ -128,7 +128,7 @@ public sealed class LoginPreferencesStore
         }
     }
 
-    /// <summary>Tek bir e-postayı dolaptan çıkarır (dolaptaki X; §54).</summary>
+    /// <summary>Tek bir e-postayı dolaptan çıkarır (dolaptaki X).</summary>
     public void ForgetEmail(string? email)
     {
         lock (_kilit)
@@ -141,7 +141,7 @@ public sealed class LoginPreferencesStore
         }
     }
 
-    /// <summary>Yalnız hesap türünü kaydeder — eczane kodu dolabına dokunmaz (§50).</summary>
+    /// <summary>Yalnız hesap türünü kaydeder — eczane kodu dolabına dokunmaz.</summary>
     public void SaveMode(LoginMode mode)
     {
         lock (_kilit)
@@ -151,7 +151,7 @@ public sealed class LoginPreferencesStore
         }
     }
 
-    /// <summary>Tek bir eczane kodunu dolaptan çıkarır (§50 maddesi 6); kod dolapta geçmiyorsa dokunmaz.</summary>
+    /// <summary>Tek bir eczane kodunu dolaptan çıkarır; kod dolapta geçmiyorsa dokunmaz.</summary>
     public void Forget(string? pharmacyCode)
     {
         lock (_kilit)
@@ -164,9 +164,9 @@ public sealed class LoginPreferencesStore
         }
     }
 
-    // Eczane Kodu alanının sadeleştirmesi (SHARED-CONTRACTS §12: "büyük/küçük harf ve boşluklardan bağımsız")
-    // ile birebir aynı kural: boşluk ayırıcı (§51 — "1 234" → "1234"). Çöp dosya/sürüm değişimi
-    // girişi kilitlememeli — bilinmeyen değer varsayılana düşer.
+    // E-postanın sadeleştirmesi: baştaki ve sondaki boşluk atılır, harfler küçülür
+    // (" Ad@Eczane.com " → "ad@eczane.com"); KayitliGirisDeposu ve TebrpHesapDeposu da
+    // e-postayı bu kuralla anahtar yapar.
     internal static string EpostaSadelestir(string? eposta) => (eposta ?? string.Empty).Trim().ToLowerInvariant();
 
     /// <summary>

@@ -14,7 +14,7 @@ using EczaneOtcFiyat.Shared.Mobile;
 namespace EczaneOtcFiyat.Api.Services.Auth;
 
 /// <summary>
-/// Sunucunun <c>/api/mobile/*</c> uçlarını kullanan istemci (MOBILE-AGENT.md §3–§4): cihaz
+/// Sunucunun <c>/api/mobile/*</c> uçlarını kullanan istemci: cihaz
 /// eşleştirme kodu üretme, bağlı cihazları listeleme, cihaz koparma — hepsi giriş yapmış
 /// eczanenin kimliğiyle (Bearer) çalışır.
 /// </summary>

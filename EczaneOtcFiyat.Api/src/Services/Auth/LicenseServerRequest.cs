@@ -1,7 +1,7 @@
 /*
- * What the new clients of the licence server share: a request that carries the session's bearer
- * token (null when no one is signed in, so nothing is sent), and the user-facing text of a refused
- * status.
+ * What AccountService, CatalogSearchClient and LocalCatalogService share: a request that carries
+ * the session's bearer token (null when no one is signed in, so nothing is sent), and the
+ * user-facing text of a refused status.
  */
 using System.Net;
 using System.Net.Http.Headers;

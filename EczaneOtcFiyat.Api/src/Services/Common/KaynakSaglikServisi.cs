@@ -20,7 +20,7 @@ namespace EczaneOtcFiyat.Api.Services.Common;
 /// </summary>
 public sealed class KaynakSaglikServisi
 {
-    // İstemci yereli sonucu ancak bu süre içinde taze sayılır; eskiyse sunucu özeti eder.
+    // İstemcinin yerel sonucu ancak bu süre içinde taze sayılır; eskiyse sunucu özeti geçer.
     private static readonly TimeSpan YerelDurumGecerlilik = TimeSpan.FromMinutes(15);
 
     // Aynı kaynak için istemciden sunucuya düşen rapor sıklığı sınırı (throughput koruması).

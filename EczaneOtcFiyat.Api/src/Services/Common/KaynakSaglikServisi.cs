@@ -127,7 +127,7 @@ public sealed class KaynakSaglikServisi
         // A caller message is used unless it is null or whitespace. Otherwise, for example,
         // TerminalServerError with 503 produces the "geçici hata veriyor (HTTP 503)" text.
         var mesaj = !string.IsNullOrWhiteSpace(userMessage)
-            ? userMessage!
+            ? userMessage
             : VarsayilanKullaniciMesaji(displayName, errorKind, httpStatusCode);
 
         // LastHealthyUtc is kept from the previous record so the last good time survives a run of
@@ -294,7 +294,7 @@ public sealed class KaynakSaglikServisi
         // catalog keys are parsed case-sensitively, unlike elsewhere in this class, and keys that
         // fail to parse are dropped.
         var hedefler = filtre?.Distinct().ToList() ?? ScraperSourceCatalog.All
-            .Select(x => { return Enum.TryParse<FiyatKaynak>(x.Key, out var kaynak) ? (FiyatKaynak?)kaynak : null; })
+            .Select(x => Enum.TryParse<FiyatKaynak>(x.Key, out var kaynak) ? (FiyatKaynak?)kaynak : null)
             .Where(x => x.HasValue)
             .Select(x => x!.Value)
             .ToList();

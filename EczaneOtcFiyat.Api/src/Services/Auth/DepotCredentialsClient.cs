@@ -10,7 +10,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using EczaneOtcFiyat.Shared;
 using EczaneOtcFiyat.Shared.Auth;
 
 namespace EczaneOtcFiyat.Api.Services.Auth;

@@ -17,7 +17,7 @@ public interface ICatalogSearchClient
 {
     Task<(IReadOnlyList<CatalogSearchHitDto> Hits, string? Error)> SearchAsync(string query, CancellationToken cancellationToken);
 
-    Task<(bool Ok, string? Error)> ReportIssueAsync(CatalogIssueReportRequest request);
+    Task<(bool Ok, string? Error)> ReportIssueAsync(CatalogIssueReportRequest report);
 }
 
 public sealed class CatalogSearchClient : ICatalogSearchClient

@@ -11,7 +11,7 @@ namespace EczaneOtcFiyat.Shared.Validation;
 /// GLN 13 haneli rakam dizisidir (örn. 8680000000023).
 /// Değer dışarıya asla `throw` etmez: geçersiz girdiler için `false` döner.
 /// </summary>
-public static partial class GlnValidator
+public static class GlnValidator
 {
     /// <summary>
     /// Verilen değerin 13 haneli ve yalnızca rakamlardan oluştuğunu kontrol eder.

@@ -10,7 +10,7 @@ namespace EczaneOtcFiyat.Shared.Validation;
 /// Türk Cumhuriyeti kimlik numarası (11 haneli T.C. Kimlik No) algoritmik doğrulaması.
 /// Değer dışarıya asla `throw` etmez: geçersiz girdiler için `false` döner.
 /// </summary>
-public static partial class TurkishIdValidator
+public static class TurkishIdValidator
 {
     /// <summary>
     /// Verilen değerin geçerli bir T.C. Kimlik Numarası olup olmadığını döner.

@@ -1,3 +1,0 @@
-namespace EczaneOtcFiyat.Shared.Validation;
-
-public static partial class GlnValidator;

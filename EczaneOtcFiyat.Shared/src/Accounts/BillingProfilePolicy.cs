@@ -8,7 +8,7 @@ using EczaneOtcFiyat.Shared.Validation;
 
 namespace EczaneOtcFiyat.Shared.Accounts;
 
-public static partial class BillingProfilePolicy
+public static class BillingProfilePolicy
 {
     public const string IncompleteBillingMessage =
         "Ödeme yapabilmek için mali ve fatura bilgilerinizi tamamlamanız gerekir.";

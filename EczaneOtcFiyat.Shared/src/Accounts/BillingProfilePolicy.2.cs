@@ -1,3 +1,0 @@
-namespace EczaneOtcFiyat.Shared.Accounts;
-
-public static partial class BillingProfilePolicy;

@@ -11,7 +11,7 @@ using System.Text.Json;
 namespace EczaneOtcFiyat.Shared.Admin;
 
 /// <summary>Admin panel yetki anahtarları (alt admin kullanıcılar).</summary>
-public static partial class AdminPermissionCatalog
+public static class AdminPermissionCatalog
 {
     public const string DashboardView = "dashboard.view";
     public const string PendingView = "pending.view";

@@ -4,5 +4,3 @@ public sealed class AdminPermissionCatalogDto
 {
     public IReadOnlyList<AdminPermissionGroup> Groups { get; init; } = [];
 }
-
-public static partial class AdminPermissionCatalog;

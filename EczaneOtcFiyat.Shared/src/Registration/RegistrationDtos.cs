@@ -11,7 +11,7 @@ namespace EczaneOtcFiyat.Shared.Registration;
 /// <summary>
 /// Init-only properties fix each value when the object is created.
 /// </summary>
-public sealed partial class PharmacyAccountSummaryDto
+public sealed class PharmacyAccountSummaryDto
 {
     public Guid Id { get; init; }
 
@@ -84,7 +84,10 @@ public sealed class RegisterAccountRequest
     public bool KvkkConsent { get; set; }
 }
 
-public sealed partial class RegisterAccountResponse
+/// <summary>
+/// Message carries the text for both success and failure; callers branch on Success.
+/// </summary>
+public sealed class RegisterAccountResponse
 {
     public bool Success { get; init; }
 

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace EczaneOtcFiyat.Shared.AppConfig;
 
 public sealed class BrandFilterListResponse
@@ -8,7 +6,7 @@ public sealed class BrandFilterListResponse
     /// Defaults to an empty list so a response without filters deserializes with no items instead
     /// of null.
     /// </summary>
-    public IReadOnlyList<BrandFilterItemDto> Items { get; set; } = System.Array.Empty<BrandFilterItemDto>();
+    public IReadOnlyList<BrandFilterItemDto> Items { get; set; } = Array.Empty<BrandFilterItemDto>();
 }
 
 public sealed class UpdateBrandFiltersRequest

@@ -1,5 +1,3 @@
-using System;
-
 namespace EczaneOtcFiyat.Shared.Auth;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace EczaneOtcFiyat.Shared.Catalog;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace EczaneOtcFiyat.Shared.Catalog;
 
 public sealed class CatalogVariantListDto

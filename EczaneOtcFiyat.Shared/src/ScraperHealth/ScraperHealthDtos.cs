@@ -6,9 +6,6 @@
  * start as empty objects and lists, so readers of a freshly built object need not test them for
  * null.
  */
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json.Serialization;
 
 namespace EczaneOtcFiyat.Shared.ScraperHealth;

@@ -2,8 +2,6 @@
  * Screens a location number by shape only: null, blank or not 13 characters fails at once, and the
  * rest pass only if every character is a digit.
  */
-using System.Linq;
-
 namespace EczaneOtcFiyat.Shared.Validation;
 
 /// <summary>

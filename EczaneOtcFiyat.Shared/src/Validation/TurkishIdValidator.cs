@@ -2,8 +2,6 @@
  * Checks a national ID's shape and both check digits without throwing: length, characters and a
  * leading zero are screened first, then the digits become ints for the two checks.
  */
-using System.Linq;
-
 namespace EczaneOtcFiyat.Shared.Validation;
 
 /// <summary>

@@ -26,8 +26,7 @@ public static class TurkishAddressLocation
             {
                 // A province match is kept even if the left side is not district-like; only the
                 // district is dropped to null.
-                var d = LooksLikeDistrict(district) ? district : null;
-                slashHit = new Result(city, d);
+                slashHit = new Result(city, LooksLikeDistrict(district) ? district : null);
             }
         }
 

@@ -1,11 +1,11 @@
 namespace EczaneOtcFiyat.Shared.Catalog;
 
+/// <summary>
+/// Edits a variant in full; Active defaults to true so a request that omits it keeps the
+/// variant listed.
+/// </summary>
 public sealed class CatalogUpdateVariantRequest
 {
-    /// <summary>
-    /// Edits a variant in full; Active defaults to true so a request that omits it keeps the
-    /// variant listed.
-    /// </summary>
     public string BrandName { get; set; } = string.Empty;
 
     public string ProductName { get; set; } = string.Empty;

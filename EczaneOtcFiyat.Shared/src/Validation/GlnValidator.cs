@@ -2,8 +2,6 @@
  * Screens a location number by shape only: null, blank or not 13 characters fails at once, and the
  * rest pass only if every character is a digit.
  */
-using System.Linq;
-
 namespace EczaneOtcFiyat.Shared.Validation;
 
 /// <summary>
@@ -11,7 +9,7 @@ namespace EczaneOtcFiyat.Shared.Validation;
 /// GLN 13 haneli rakam dizisidir (örn. 8680000000023).
 /// Değer dışarıya asla `throw` etmez: geçersiz girdiler için `false` döner.
 /// </summary>
-public static partial class GlnValidator
+public static class GlnValidator
 {
     /// <summary>
     /// Verilen değerin 13 haneli ve yalnızca rakamlardan oluştuğunu kontrol eder.

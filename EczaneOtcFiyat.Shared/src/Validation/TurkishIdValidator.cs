@@ -2,15 +2,13 @@
  * Checks a national ID's shape and both check digits without throwing: length, characters and a
  * leading zero are screened first, then the digits become ints for the two checks.
  */
-using System.Linq;
-
 namespace EczaneOtcFiyat.Shared.Validation;
 
 /// <summary>
 /// Türk Cumhuriyeti kimlik numarası (11 haneli T.C. Kimlik No) algoritmik doğrulaması.
 /// Değer dışarıya asla `throw` etmez: geçersiz girdiler için `false` döner.
 /// </summary>
-public static partial class TurkishIdValidator
+public static class TurkishIdValidator
 {
     /// <summary>
     /// Verilen değerin geçerli bir T.C. Kimlik Numarası olup olmadığını döner.

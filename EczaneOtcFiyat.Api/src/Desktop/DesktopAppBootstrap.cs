@@ -12,6 +12,7 @@ using EczaneOtcFiyat.Api.Services.Catalog;
 using EczaneOtcFiyat.Api.Services.Common;
 using EczaneOtcFiyat.Api.Services.Orchestration;
 using EczaneOtcFiyat.Api.Services.Pazaryeri;
+using EczaneOtcFiyat.Shared;
 using EczaneOtcFiyat.Shared.ScraperHealth;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
@@ -24,7 +25,7 @@ public static class DesktopAppBootstrap
     public static string GetAppDataDirectory()
     {
         var path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EczaneOtcFiyat");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), UrunBilgisi.Ad);
         Directory.CreateDirectory(path);
         return path;
     }

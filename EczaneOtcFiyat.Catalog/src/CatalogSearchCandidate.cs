@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using EczaneOtcFiyat.Shared.Catalog;
 
 namespace EczaneOtcFiyat.Catalog;

@@ -1,5 +1,3 @@
-using EczaneOtcFiyat.PriceCollectors;
-
 namespace EczaneOtcFiyat.Catalog;
 
 public static class EczasepetiCatalog

@@ -1,5 +1,3 @@
-using EczaneOtcFiyat.Shared.Catalog;
-
 namespace EczaneOtcFiyat.Catalog;
 
 /// <summary>Panelde yazılıp Ara'ya basılan terimin türü.</summary>

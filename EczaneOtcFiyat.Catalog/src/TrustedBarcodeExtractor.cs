@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using EczaneOtcFiyat.Shared;
 
 namespace EczaneOtcFiyat.Catalog;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using EczaneOtcFiyat.Shared;
 
 namespace EczaneOtcFiyat.Catalog;
 

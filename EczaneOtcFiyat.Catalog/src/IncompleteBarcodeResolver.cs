@@ -113,7 +113,7 @@ public static partial class IncompleteBarcodeResolver
 
     private static IEnumerable<string> EnumerateBarcodes(CatalogSearchCandidate item)
     {
-        if (!string.IsNullOrWhiteSpace(item.Barcode)) yield return item.Barcode!;
+        if (!string.IsNullOrWhiteSpace(item.Barcode)) yield return item.Barcode;
         if (item.AllBarcodes is null) yield break;
         foreach (var code in item.AllBarcodes)
             if (!string.IsNullOrWhiteSpace(code)) yield return code;
@@ -121,7 +121,7 @@ public static partial class IncompleteBarcodeResolver
 
     /// <summary>A row the catalog has already stopped standing behind must not supply
     /// identity for a recovered symbol.</summary>
-    public static bool IsUsable(EczaneOtcFiyat.Shared.Catalog.CatalogVerificationStatus? status) =>
+    public static bool IsUsable(CatalogVerificationStatus? status) =>
         status is null
             or CatalogVerificationStatus.Verified
             or CatalogVerificationStatus.NeedsReview

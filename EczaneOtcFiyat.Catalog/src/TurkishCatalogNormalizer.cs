@@ -310,7 +310,7 @@ public static class TurkishCatalogNormalizer
             return netQuantity + " " + netUnit;
 
         if (unitCount.HasValue && unitCount.Value > 0)
-            return unitCount.ToString()!;
+            return unitCount.ToString();
 
         return form;
     }

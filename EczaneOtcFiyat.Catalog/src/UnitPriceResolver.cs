@@ -47,7 +47,7 @@ public static class UnitPriceResolver
         }
         else
         {
-            basis = FromMeasure(quantity.Value, string.IsNullOrWhiteSpace(unit) ? "adet" : unit!);
+            basis = FromMeasure(quantity.Value, string.IsNullOrWhiteSpace(unit) ? "adet" : unit);
         }
 
         // A caller display that matches the derived one, ignoring case, keeps the derived text;

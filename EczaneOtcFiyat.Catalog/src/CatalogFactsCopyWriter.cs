@@ -116,16 +116,16 @@ public static partial class CatalogFactsCopyWriter
             ?? BuildDescription(safeBrand, name, form, actives);
         // Each hint keeps its own slot: the hint's company name (defaulting to the brand) fills
         // CompanyName and the hint's manufacturer name (no default) fills ManufacturerName.
-        var manufacturer = CatalogFactQuality.ReadableOrNull(hints?.CompanyName) ?? safeBrand;
-        var company = CatalogFactQuality.ReadableOrNull(hints?.ManufacturerName);
+        var company = CatalogFactQuality.ReadableOrNull(hints?.CompanyName) ?? safeBrand;
+        var manufacturer = CatalogFactQuality.ReadableOrNull(hints?.ManufacturerName);
         var usageText = CatalogFactQuality.ReadableOrNull(hints?.UsageText) ?? BuildUsage(form);
         var warningsText = CatalogFactQuality.ReadableOrNull(hints?.WarningsText)
             ?? "Çocukların ulaşamayacağı yerde saklayınız. Kullanmadan önce etiket bilgilerini okuyunuz.";
 
         return new CatalogPageFacts(
             Clip(descriptionText, 4000),
-            Clip(company, 256),
             Clip(manufacturer, 256),
+            Clip(company, 256),
             Clip(usageText, 2000),
             Clip(warningsText, 2000),
             CatalogFactQuality.ReadableOrNull(hints?.ProductCode),

@@ -1,3 +1,4 @@
+using EczaneOtcFiyat.PriceCollectors;
 using EczaneOtcFiyat.Shared.Catalog;
 
 namespace EczaneOtcFiyat.Catalog;
@@ -84,7 +85,7 @@ public static class BarcodeVerification
 
         if ((evidence.BrandNormalized.Contains("imuneks", StringComparison.Ordinal) ||
              evidence.BrandNormalized.Contains("imuneks farma", StringComparison.Ordinal)) &&
-            evidence.Gtin14.Contains("86801760", StringComparison.Ordinal))
+            evidence.Gtin14.Contains(ImuneksOfficialCatalog.BarcodePrefix, StringComparison.Ordinal))
         {
             return true;
         }

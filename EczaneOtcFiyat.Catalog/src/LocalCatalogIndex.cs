@@ -50,7 +50,7 @@ public sealed partial class LocalCatalogIndex
         {
             // A barcode hit needs at least 8 digits and skips the text checks, and a query
             // normalized to under 2 characters can match only by barcode.
-            if (barcode.Length >= 8 && HasBarcodePrefix(item, barcode))
+            if (barcode.Length >= IncompleteBarcodeResolver.MinLength && HasBarcodePrefix(item, barcode))
             {
                 matches.Add(item);
                 continue;
@@ -143,7 +143,7 @@ public sealed partial class LocalCatalogIndex
         // For example, the scan "8690123456" misses "0869012345678" directly, but the stripped
         // "869012345678" starts with it. The 8-digit floor keeps a mostly-zero scan from matching
         // widely.
-        if (trimmedQuery.Length >= 8 && cd.TrimStart('0').StartsWith(trimmedQuery, StringComparison.Ordinal))
+        if (trimmedQuery.Length >= IncompleteBarcodeResolver.MinLength && cd.TrimStart('0').StartsWith(trimmedQuery, StringComparison.Ordinal))
             return true;
         return false;
     }

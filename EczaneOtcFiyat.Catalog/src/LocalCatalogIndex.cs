@@ -112,10 +112,10 @@ public sealed partial class LocalCatalogIndex
         if (tokens.Count >= 2)
         {
             var blob = $"{item.BrandNormalized} {item.NameNormalized} {item.FamilyNormalized}";
-            var all = 0;
+            var found = 0;
             foreach (var t in tokens)
-                if (blob.Contains(t, StringComparison.Ordinal)) all++;
-            if (all == tokens.Count) return true;
+                if (blob.Contains(t, StringComparison.Ordinal)) found++;
+            if (found == tokens.Count) return true;
         }
         return false;
     }

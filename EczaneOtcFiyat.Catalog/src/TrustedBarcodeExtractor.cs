@@ -101,7 +101,7 @@ public static partial class TrustedBarcodeExtractor
         if (string.IsNullOrWhiteSpace(xml)) return Array.Empty<SitemapUrl>();
         // Loc is trimmed and then HTML-decoded, so entity-encoded URLs (&amp;) come out usable. A
         // missing or blank lastmod becomes null.
-        var segments = SitemapLocRegex().Matches(xml).Cast<Match>().Select(match =>
+        var urls = SitemapLocRegex().Matches(xml).Cast<Match>().Select(match =>
             new SitemapUrl(
                 System.Net.WebUtility.HtmlDecode(match.Groups["loc"].Value.Trim()),
                 NullIfEmpty(match.Groups["lastmod"].Value)))
@@ -109,7 +109,7 @@ public static partial class TrustedBarcodeExtractor
             .DistinctBy(static x => x.Loc, StringComparer.OrdinalIgnoreCase);
         // Materialised so callers get a stable list instead of re-running the regex on each
         // enumeration.
-        return segments.ToList();
+        return urls.ToList();
     }
 
     /// <summary>

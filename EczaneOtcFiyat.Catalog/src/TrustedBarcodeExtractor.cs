@@ -101,7 +101,7 @@ public static partial class TrustedBarcodeExtractor
         if (string.IsNullOrWhiteSpace(xml)) return Array.Empty<SitemapUrl>();
         // Loc is trimmed and then HTML-decoded, so entity-encoded URLs (&amp;) come out usable. A
         // missing or blank lastmod becomes null.
-        var urls = SitemapLocRegex().Matches(xml).Cast<Match>().Select(match =>
+        var urls = SitemapLocRegex().Matches(xml).Select(match =>
             new SitemapUrl(
                 System.Net.WebUtility.HtmlDecode(match.Groups["loc"].Value.Trim()),
                 NullIfEmpty(match.Groups["lastmod"].Value)))

@@ -47,8 +47,8 @@ public static partial class IncompleteBarcodeResolver
         if (d.Length < MinLength) return Array.Empty<IncompleteBarcodeMatch>();
         var hits = new List<IncompleteBarcodeMatch>();
 
-        // An explicitly present check digit that fails arithmetic is an OCR fault; resolve
-        // it before considering extension (the single most reliable case).
+        // A 12-digit scan that fails as a UPC-A is taken for an EAN-13 that lost its check digit:
+        // the computed digit is appended, and only a catalog code equal to the result is added.
         if (d.Length == 12 && !Gtin.IsCheckDigitValid(d))
             AddExact(hits, catalog, d + Gtin.ComputeCheckDigit(d), "check-digit");
         // A failing 13-digit scan keeps its first 12 digits and gets a recomputed last digit, and

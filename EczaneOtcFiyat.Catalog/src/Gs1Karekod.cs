@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace EczaneOtcFiyat.Catalog;
 
-/// <summary>GS1 karekod / (01) GTIN çözümleme; katalog ince iskeleti.</summary>
+/// <summary>GS1 karekod / (01) GTIN çözümleme.</summary>
 public static class Gs1Karekod
 {
     /// <summary>

@@ -71,22 +71,22 @@ public static class ImuneksOfficialParser
     public static IReadOnlyList<SecondaryProduct> ParseMany(string pageContent, string canonicalUrl)
     {
         // Every row of a catalog table shares this URL and one page image.
-        var product = ImuneksOfficialCatalog.ToPublicProductUrl(canonicalUrl) ?? canonicalUrl;
+        var publicUrl = ImuneksOfficialCatalog.ToPublicProductUrl(canonicalUrl) ?? canonicalUrl;
         var tableRows = ImuneksOfficialCatalog.ReadCatalogProducts(pageContent);
         if (tableRows.Count > 0)
         {
-            var image = TrustedBarcodeExtractor.ProductImage(pageContent, product);
+            var image = TrustedBarcodeExtractor.ProductImage(pageContent, publicUrl);
             return tableRows.Select(item => new SecondaryProduct(
-                SourceCode, item.Name, "Imuneks Farma", item.Barcode, product,
+                SourceCode, item.Name, "Imuneks Farma", item.Barcode, publicUrl,
                 item.Package ?? TurkishCatalogNormalizer.ParsePackage(item.Name).Display, null, image)).ToList();
         }
         var name = TrustedBarcodeExtractor.ProductName(pageContent);
         var barcode = TrustedBarcodeExtractor.Extract(pageContent);
         // Without table rows, a blank page name yields an empty list.
         return string.IsNullOrWhiteSpace(name) ? [] :
-        [new SecondaryProduct(SourceCode, name, "Imuneks Farma", barcode, product,
+        [new SecondaryProduct(SourceCode, name, "Imuneks Farma", barcode, publicUrl,
             TurkishCatalogNormalizer.ParsePackage(name).Display, null,
-            TrustedBarcodeExtractor.ProductImage(pageContent, product)),];
+            TrustedBarcodeExtractor.ProductImage(pageContent, publicUrl)),];
     }
 
     public static SecondaryProduct? Parse(string pageContent, string canonicalUrl) =>

@@ -163,7 +163,7 @@ public static class TurkishCatalogNormalizer
                 if (StrengthUnits.Contains(next))
                     kept.Add(token);
             }
-            else if (token.Length > 0 && TrySplitLeadingNumber(token, out var n, out var tail))
+            else if (token.Length > 0 && TrySplitLeadingNumber(token, out _, out var tail))
             {
                 if (StrengthUnits.Contains(tail))
                 {

@@ -47,8 +47,8 @@ public static partial class IncompleteBarcodeResolver
         if (d.Length < MinLength) return Array.Empty<IncompleteBarcodeMatch>();
         var hits = new List<IncompleteBarcodeMatch>();
 
-        // An explicitly present check digit that fails arithmetic is an OCR fault; resolve
-        // it before considering extension (the single most reliable case).
+        // A 12-digit scan that fails as a UPC-A is taken for an EAN-13 that lost its check digit:
+        // the computed digit is appended, and only a catalog code equal to the result is added.
         if (d.Length == 12 && !Gtin.IsCheckDigitValid(d))
             AddExact(hits, catalog, d + Gtin.ComputeCheckDigit(d), "check-digit");
         // A failing 13-digit scan keeps its first 12 digits and gets a recomputed last digit, and
@@ -113,7 +113,7 @@ public static partial class IncompleteBarcodeResolver
 
     private static IEnumerable<string> EnumerateBarcodes(CatalogSearchCandidate item)
     {
-        if (!string.IsNullOrWhiteSpace(item.Barcode)) yield return item.Barcode!;
+        if (!string.IsNullOrWhiteSpace(item.Barcode)) yield return item.Barcode;
         if (item.AllBarcodes is null) yield break;
         foreach (var code in item.AllBarcodes)
             if (!string.IsNullOrWhiteSpace(code)) yield return code;
@@ -121,7 +121,7 @@ public static partial class IncompleteBarcodeResolver
 
     /// <summary>A row the catalog has already stopped standing behind must not supply
     /// identity for a recovered symbol.</summary>
-    public static bool IsUsable(EczaneOtcFiyat.Shared.Catalog.CatalogVerificationStatus? status) =>
+    public static bool IsUsable(CatalogVerificationStatus? status) =>
         status is null
             or CatalogVerificationStatus.Verified
             or CatalogVerificationStatus.NeedsReview

@@ -1,5 +1,4 @@
 using System.Text;
-using EczaneOtcFiyat.Shared;
 
 namespace EczaneOtcFiyat.Catalog;
 
@@ -164,7 +163,7 @@ public static class TurkishCatalogNormalizer
                 if (StrengthUnits.Contains(next))
                     kept.Add(token);
             }
-            else if (token.Length > 0 && TrySplitLeadingNumber(token, out var n, out var tail))
+            else if (token.Length > 0 && TrySplitLeadingNumber(token, out _, out var tail))
             {
                 if (StrengthUnits.Contains(tail))
                 {
@@ -311,7 +310,7 @@ public static class TurkishCatalogNormalizer
             return netQuantity + " " + netUnit;
 
         if (unitCount.HasValue && unitCount.Value > 0)
-            return unitCount.ToString()!;
+            return unitCount.ToString();
 
         return form;
     }

@@ -1,0 +1,3 @@
+namespace EczaneOtcFiyat.Catalog;
+
+public static partial class ProductPageImport;

@@ -14,7 +14,7 @@ public sealed record IncompleteBarcodeMatch(
     CatalogSearchCandidate Product,
     string Reason);
 
-public static partial class IncompleteBarcodeResolver
+public static class IncompleteBarcodeResolver
 {
     public const int MinLength = 8;      // EAN-8 floor
     public const int AutoMinLength = 10; // below this a unique match still needs confirmation

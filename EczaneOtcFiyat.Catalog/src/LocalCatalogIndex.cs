@@ -9,7 +9,7 @@ using EczaneOtcFiyat.Shared.Catalog;
 
 namespace EczaneOtcFiyat.Catalog;
 
-public sealed partial class LocalCatalogIndex
+public sealed class LocalCatalogIndex
 {
     private readonly CatalogSearchCandidate[] _items;
 

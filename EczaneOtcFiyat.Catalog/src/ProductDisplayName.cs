@@ -4,7 +4,7 @@
  */
 namespace EczaneOtcFiyat.Catalog;
 
-public static partial class ProductDisplayName
+public static class ProductDisplayName
 {
     public static bool IsUsable(string? ad, string? barkod)
     {

@@ -17,7 +17,7 @@ public sealed record ImportedProductPage(
     IReadOnlyList<ExtractedIngredient> Ingredients,
     string? ImageUrl = null);
 
-public static partial class ProductPageImport
+public static class ProductPageImport
 {
     public static string? DetectSourceCode(string url)
     {

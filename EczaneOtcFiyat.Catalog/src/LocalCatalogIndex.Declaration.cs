@@ -1,3 +1,0 @@
-namespace EczaneOtcFiyat.Catalog;
-
-public sealed partial class LocalCatalogIndex;

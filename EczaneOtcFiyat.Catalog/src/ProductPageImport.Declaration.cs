@@ -1,3 +1,0 @@
-namespace EczaneOtcFiyat.Catalog;
-
-public static partial class ProductPageImport;
